@@ -1,0 +1,8 @@
+namespace PAClientShared
+{
+    public class PagedResultSetInfo
+    {
+        public bool MoreResultsAvailable;
+        public int StreamPageIndex;
+    }
+}
