@@ -24,7 +24,10 @@ namespace MessagesPCL
         DocumentComment = 30,
 
         [StringValue("FileLevelComment")]
-        FileLevelComment = 40
+        FileLevelComment = 40,
+
+        [StringValue("Original")]
+        Original = 50
     }
 
     public enum MessageState
