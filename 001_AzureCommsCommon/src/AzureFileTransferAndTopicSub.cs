@@ -133,7 +133,7 @@ namespace AzureCommsCommon
             ElapsedTimer et = new ElapsedTimer("AzureCommsiOS Initialize");
             try
             {
-                SERVICEURI = string.Format("https://{0}/CircleSupport.asmx", FendaDorConfig.Settings.CloudWebsiteHost_v3);
+                SERVICEURI = string.Format("{0}/CircleSupport.asmx", FendaDorConfig.CloudWebsiteBaseUri);
 
                 m_blobLeaseManager = new BlobLeaseManage();
 
@@ -813,7 +813,7 @@ namespace AzureCommsCommon
             {
 				// Peer status is not queried while the app is in the background, and an empty map
 				// is returned.
-				if (ClientShared.Instance.PlatformSpecificHandler.CurrentState() == ApplicationState.InBackground)
+				if (ClientShared.Instance.PlatformSpecificHandler.CurrentState() == ApplicationState.Sleeping)
 					return retDict;
 
 				ElapsedTimer et = new ElapsedTimer("GetLastAccessTimes");

@@ -7,7 +7,9 @@ namespace MessagesPCL
     {
         ChatHostTypeChannelMessaging = 1,                //msgswithuserid
         ChatHostTypeDocCommenting = 2,              //comments at page level (rct = "docs"), eg just bottom section of screen
-        ChatHostTypeFileLevelCommenting = 3         //comments at directory level, not in the document, but with an attac
+        ChatHostTypeFileLevelCommenting = 3,        //comments at directory level, not in the document, but with an attac
+        WorkSpace = 4,
+        Whiteboard = 5
 
     }
 

@@ -53,7 +53,9 @@ namespace MessagesPCL
         /// NOCHANGE lets a re-registration keep the platform already recorded.
         /// </summary>
         PLATFORM_NOCHANGE = 4,
-        PLATFORM_ANDROID = 5
+        PLATFORM_ANDROID = 5,
+        PLATFORM_MAC = 6,
+        PLATFORM_PA7WIN = 7
     }
 
     #endregion

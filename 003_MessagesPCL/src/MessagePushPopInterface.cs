@@ -27,7 +27,34 @@ namespace MessagesPCL
         FileLevelComment = 40,
 
         [StringValue("Original")]
-        Original = 50
+        Original = 50,
+
+        [StringValue("PresentationMode")]
+        PresentationMode = 60,
+
+        [StringValue("Whiteboard")]
+        Whiteboard = 70,
+
+        [StringValue("APresentationIsNotNeeded")]
+        APresentationIsNotNeeded = 80,
+
+        [StringValue("SystemGeneratedMessage")]
+        SystemGeneratedMessage = 90,
+
+        [StringValue("NOTIFICATION_DISMISSAL")]
+        NOTIFICATION_DISMISSAL = 100,
+
+        [StringValue("MARKUP")]
+        MARKUP = 110,
+
+        [StringValue("MARKUP_POST")]
+        MARKUP_POST = 120,
+
+        [StringValue("MARKUP_REPLY")]
+        MARKUP_REPLY = 130,
+
+        [StringValue("MARKUP_IMAGECOMMENT")]
+        MARKUP_IMAGECOMMENT = 140
     }
 
     public enum MessageState
@@ -115,6 +142,36 @@ namespace MessagesPCL
         [StringValue("ImageBase64")]
         ImageBase64 = 101,
 
+        [StringValue("TEXT_UPDATE")]
+        TEXT_UPDATE = 102,
+
+        [StringValue("TEXT_PATCH")]
+        TEXT_PATCH = 103,
+
+        [StringValue("TEXT_UPDATE_PCO")]
+        TEXT_UPDATE_PCO = 104,
+
+        [StringValue("ASSET_RES_UPDATE")]
+        ASSET_RES_UPDATE = 105,
+
+        [StringValue("RES_UPDATE_WITH_STREAM")]
+        RES_UPDATE_WITH_STREAM = 106,
+
+        [StringValue("ASSET_RES_DELETE")]
+        ASSET_RES_DELETE = 107,
+
+        [StringValue("ASSET_RES_UPDATED")]
+        ASSET_RES_UPDATED = 108,
+
+        [StringValue("ASSET_RES_EVENT_WITH_DATA")]
+        ASSET_RES_EVENT_WITH_DATA = 109,
+
+        [StringValue("ASSET_RES_EVENT_PCO")]
+        ASSET_RES_EVENT_PCO = 110,
+
+        [StringValue("PersistentAnnounceFileObject")]
+        PersistentAnnounceFileObject = 111,
+
         [StringValue("ChannelAddUpdate")]
         ChannelAddUpdate = 2000,
 
@@ -129,6 +186,12 @@ namespace MessagesPCL
 
         [StringValue("MasterProfileDeviceManage")]
         MasterProfileDeviceManage = 2004,
+
+        [StringValue("DeviceToDevice_ProfileName")]
+        DeviceToDevice_ProfileName = 2005,
+
+        [StringValue("DeviceToDevice_ProfilePic")]
+        DeviceToDevice_ProfilePic = 2006,
 
 
         [StringValue("Question")]

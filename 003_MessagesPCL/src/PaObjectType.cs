@@ -26,5 +26,32 @@ namespace MessagesPCL
 
         [StringValue("ContextChannelMessage")]
         ContextChannelMessage = 50,
+
+        [StringValue("Folder")]
+        Folder = 60,
+
+        [StringValue("File")]
+        File = 70,
+
+        [StringValue("FileMap")]
+        FileMap = 80,
+
+        [StringValue("SharedDocumentsContainer")]
+        SharedDocumentsContainer = 90,
+
+        [StringValue("POSTPIECEOFCONTENT")]
+        POSTPIECEOFCONTENT = 100,
+
+        [StringValue("IMAGECOMMENT")]
+        IMAGECOMMENT = 110,
+
+        [StringValue("COMMENT_POST")]
+        COMMENT_POST = 120,
+
+        [StringValue("EmbeddedFileRev")]
+        EmbeddedFileRev = 130,
+
+        [StringValue("SharedFileDetails")]
+        SharedFileDetails = 140,
     }
 }

@@ -7,7 +7,7 @@ namespace MessagesPCL
         /// <summary>
         /// Chooses which pair of timeout and delay constants applies.
         /// </summary>
-        public enum SyncPriority { Background, Foreground}
+        public enum SyncPriority { Background, Foreground, BackgroundHalfLife}
         /// <summary>
         /// In the background the client waits only 5 seconds for sync replies before treating the
         /// message stream as complete.

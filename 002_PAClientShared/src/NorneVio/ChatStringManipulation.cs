@@ -76,7 +76,7 @@ namespace NorneVio
         /// Builds a key such as "CR:c1 CH:h1 OP:p CTX:x"; a null part is left out, but an empty
         /// string still adds its tag.
         /// </summary>
-        public static string GetUnsentKeyForContext(string circleID, string channelID, string objectPath = null, string context = null)
+        public static string GetUnsentKeyForContext(string circleID, string channelID = null, string objectPath = null, string context = null)
         {
             string result = string.Empty;
             result = string.Format("CR:{0} CH:{1}", circleID, channelID);

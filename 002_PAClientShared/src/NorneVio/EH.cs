@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Linq.Expressions;
 
 
 namespace NorneVio
@@ -24,6 +25,39 @@ namespace NorneVio
         /// for each new message and are never removed, and there is no lock around it.
         /// </summary>
         public static Dictionary<string, DateTime> dicLogMsgsAndTime = new Dictionary<string, DateTime>(StringComparer.CurrentCultureIgnoreCase);
+        /// <summary>
+        /// Throttle table for the filter-id form of LogOnce: last write time per filter id.
+        /// </summary>
+        public static Dictionary<int, DateTime> dicFilterIdsAndTime = new Dictionary<int, DateTime>();
+
+        /// <summary>
+        /// Named int codes used where a log level or a timing threshold (ms) is expected.
+        /// </summary>
+        public static class ErrId
+        {
+            public const int DevMistake = PALogLevel.Error;
+            public const int TimingThreshold4Sec = 4000;
+        }
+
+        /// <summary>
+        /// Name/value pair of a captured variable or member, for the vals of StdLog and
+        /// StdLogException; a value that cannot be read is given as null.
+        /// </summary>
+        public static KeyValuePair<string, object> Kv<T>(Expression<Func<T>> expr)
+        {
+            string name = string.Empty;
+            object val = null;
+            try
+            {
+                name = (expr.Body as MemberExpression)?.Member.Name ?? expr.Body.ToString();
+                val = expr.Compile().Invoke();
+            }
+            catch (Exception)
+            {
+                // no logging here: Kv is built while logging
+            }
+            return new KeyValuePair<string, object>(name, val);
+        }
 
         /// <summary>
         /// LAZY INSTNACE!     http://csharpindepth.com/Articles/General/Singleton.aspx guaranteeing the value is never null
@@ -141,6 +175,14 @@ namespace NorneVio
 		/// <param name="assert"></param>
 		/// <param name="logOnceMinutes">If not null this is minutes between log messages.  null logs every time, but also logs even if the DebugFormat does not. So better to use non-zero value.</param>
 		/// <param name="vals">Any object you want to pass. Ex int.Parse or other simple types</param>
+        /// <summary>
+        /// Short form: logs every time, at Error unless a level is given.
+        /// </summary>
+        public static void StdLog(string msg, IPALog ilog, int logLevel = PALogLevel.Error, Exception ex = null, bool assert = false)
+        {
+            EH.StdLog(msg, ilog, logLevel, ex, assert, null, 2);
+        }
+
 		public static void StdLog(string msg, IPALog ilog, int logLevel, Exception ex, bool assert, int? logOnceMinutes, params object[] vals)
         {
             // Passes frame 2 so the extra overload frame is skipped.
@@ -259,6 +301,40 @@ namespace NorneVio
                 log.LogAtLevel(ThisDeclaringType, msgFormat, level);	//log controls if it gets displayed without having an object here to turn the debugger off manually.
             }
             catch (Exception ex)
+            {
+                //Do nothing, cannot log the logger.
+            }
+        }
+
+        /// <summary>
+        /// Throttled by filter id rather than by text: after one write for a filter id, further
+        /// calls with that id are dropped until msBetweenOccurrences have passed. Logs at Warn.
+        /// </summary>
+        public static void LogOnce(IPALog log, string formatString, int filterid, bool withStackTrace, int msBetweenOccurrences, params object[] args)
+        {
+            if (log == null)
+                return;
+            try
+            {
+                DateTime lastTimeWritten;
+                lock (dicFilterIdsAndTime)
+                {
+                    if (dicFilterIdsAndTime.TryGetValue(filterid, out lastTimeWritten)
+                        && DateTime.Now.Subtract(lastTimeWritten).TotalMilliseconds <= msBetweenOccurrences)
+                        return;
+                    dicFilterIdsAndTime[filterid] = DateTime.Now;
+                }
+
+                string msg = string.Format(formatString, args);
+                if (withStackTrace)
+                    msg += "\r\n" + Environment.StackTrace;
+                log.LogAtLevel(ThisDeclaringType, msg, PALogLevel.Warn);
+            }
+            catch (FormatException)
+            {
+                log.LogAtLevel(ThisDeclaringType, formatString, PALogLevel.Warn);
+            }
+            catch (Exception)
             {
                 //Do nothing, cannot log the logger.
             }

@@ -87,6 +87,14 @@ namespace NorneVio
             return ElapsedMs(msg);
         }
 
+        /// <summary>
+        /// Logs the elapsed time with no message.
+        /// </summary>
+        public Int64 ElapsedMs()
+        {
+            return ElapsedMs(string.Empty);
+        }
+
         Int64 m_LastLogged = 0;
         /// <summary>
         /// This is the "classic" or "raw" elapsed method

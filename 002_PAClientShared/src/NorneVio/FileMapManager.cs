@@ -10,13 +10,13 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 using MessagesPCL;
-using MessagesPCL.SyncRelated;
+using static MessagesPCL.SyncRelated;
 
 using NorneVio;
 
-using static NorneVio.ClientShared;
+using static PAClientShared.ClientShared;
 using Newtonsoft.Json;
-using static NorneVio.ReflectionHelper;
+using static PAClientShared.ReflectionHelper;
 
 namespace NorneVio
 {
@@ -246,7 +246,7 @@ namespace NorneVio
                 {
                     FileMap oldFmap = null;
                     // if we cant load the file no big deal, gonna go with defaults and sync will refresh
-                    if (BaseDataFile.LoadFromDisk<FileMap>(fmapFullPath, out oldFmap))
+                    if (BaseDataFile.LoadFromDisk<FileMap>(fmapFullPath, ref oldFmap))
                     {
                         if (oldFmap.FormatRevision < 5)
                         {
@@ -1225,7 +1225,7 @@ namespace NorneVio
         {
             FileMap fileMap = null;
             var fmapFullPath = PaConverters.GetMyFmapPathForTopicID(fileToUpload.TopicID, Host);
-            if (!BaseDataFile.LoadFromDisk<FileMap>(fmapFullPath, out fileMap))
+            if (!BaseDataFile.LoadFromDisk<FileMap>(fmapFullPath, ref fileMap))
             {
                 log.ErrorFormat("{0} unable to load fmap for fileToUpload.TopicID:{1} fileToUpload.FileName:{2}  fmapFullPath {3}",
                     MethodInfo.GetCurrentMethod().Name, fileToUpload.TopicID, fileToUpload.FileName, fmapFullPath);
@@ -1687,8 +1687,8 @@ namespace NorneVio
 
                 // Selective download applies only on platforms that report the mobile capability.
                 // Elsewhere every eligible entry is downloaded.
-                if ((ClientShared.Instance.PlatformSpecificHandler.GetPlatformCapabilities() & PlatformCapability.MobileCapabilityValue)
-                    == PlatformCapability.MobileCapabilityValue)
+                if ((ClientShared.Instance.PlatformSpecificHandler.GetPlatformCapabilities() & PlatformCapability.SelectiveDownloadAware)
+                    == PlatformCapability.SelectiveDownloadAware)
                 {
                     // Only user attachments shown in documents are subject to it. System files
                     // always download.
@@ -1983,8 +1983,7 @@ namespace NorneVio
                             "{0} there are {1} strandedFMAPsForThisDevice, now we will download each of these and the files within",
                             MethodInfo.GetCurrentMethod().Name, strandedFMAPsForThisDevice.Count);
 
-                        if (ClientShared.Instance.OnRejoinFileSyncStart != null)
-                            ClientShared.Instance.OnRejoinFileSyncStart(Host, null);
+                        ClientShared.Instance.RaiseOnRejoinFileSyncStart(Host);
                         // remove pubkey filemap if there
                         string myPubKeyFile = PaConstants.DataFiles.PubKeyFileNameForDeviceProfileID(FendaDorConfig.DeviceProfileID);
                         // This device's own pubkey record is removed from the global list before
@@ -2358,7 +2357,7 @@ namespace NorneVio
                                 {
                                     // Only an empty device name or an unknown platform is filled
                                     // in. Values already set are left as they are.
-                                    if (devMy.DeviceName.IsNullEmpty() || devMy.Platform == DevicePlatform.Unknown)
+                                    if (devMy.DeviceName.IsNullEmpty() || devMy.Platform == DevicePlatform.PLATFORM_UNSPECIFIED)
                                     {
                                         bOK = Host.SoMgr.SCU_UpdateDevice(mpf, FendaDorConfig.DeviceProfileID, FendaDorConfig.GetDefaultDeviceName(), DeviceProfileInfo.GetDevicePlatform());
                                     }
@@ -2684,7 +2683,7 @@ namespace NorneVio
                     var fmapFullPath = PaConverters.GetMyFmapPathForTopicID(topicId, Host);
                     // When the map cannot be loaded, an empty current-format map is created and
                     // saved, so callers always get a map to add to.
-                    if (!BaseDataFile.LoadFromDisk(fmapFullPath, out fmap))
+                    if (!BaseDataFile.LoadFromDisk(fmapFullPath, ref fmap))
                     {
                         fmap = new FileMap();
                         fmap.FormatRevision = CURRENT_FORMAT_VERSION;
@@ -2741,7 +2740,7 @@ namespace NorneVio
             FileMap fileMap = null;
             // The map is loaded from OwningFileMapFileName, which UpdateGlobalFmapSingleFile sets
             // to a bare file name.
-            if (BaseDataFile.LoadFromDisk(fileRec.OwningFileMapFileName, out fileMap))
+            if (BaseDataFile.LoadFromDisk(fileRec.OwningFileMapFileName, ref fileMap))
             {
                 fileMap.DeleteEntry(fileRec);
                 SaveToDiskUpdateGlobal(fileMap, MutexForFileMapMgr);

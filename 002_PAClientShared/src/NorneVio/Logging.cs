@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using static MessagesPCL.APIFendaDorClient;
 
 namespace NorneVio
 {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using Newtonsoft.Json;
+using System.Linq.Expressions;
 
 namespace NorneVio
 {
@@ -14,6 +15,15 @@ namespace NorneVio
             // The value counts as empty when it is null or when its ToString text is empty
             // according to StringExtension.IsNullEmpty.
             return (obj == null || StringExtension.IsNullEmpty( obj.ToString() ));
+        }
+
+        /// <summary>
+        /// Extension form of ReflectionHelper.PrintNameVal; the object it is called on is not used,
+        /// the expression gives both name and value.
+        /// </summary>
+        public static string PrintNameVal<T>( this object obj, Expression<Func<T>> expr, bool basicFormat = false )
+        {
+            return ReflectionHelper.PrintNameVal(expr, basicFormat);
         }
 
         public static string NullSafeToString( this object obj )

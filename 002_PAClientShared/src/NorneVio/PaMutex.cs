@@ -101,7 +101,13 @@ namespace NorneVio
         /// <param name="timeToWait">if a thread owns the lock, spend up to this time to wait for it to become released. For
         /// actions such as calling the server to check key validity this should be a long time, for things like SQLite musta
         /// be brief.</param>
-        public PaMutex(string mutexName, TimeSpan timeToWait, bool DevLogIfTimesOut = true)
+        public PaMutex(string mutexName) : this(mutexName, PaConstants.Threading.MUTEX_MEDIUM_WAIT)
+        {
+        }
+
+        /// <param name="lockAndThrow">when true, a wait that ends without the mutex throws a
+        /// TimeoutException instead of only leaving OwnsMutex false.</param>
+        public PaMutex(string mutexName, TimeSpan timeToWait, bool DevLogIfTimesOut = true, bool lockAndThrow = false)
         {
             // Setup and acquisition failures are logged, not thrown. The instance then reports
             // OwnsMutex as false.
@@ -191,6 +197,11 @@ namespace NorneVio
                     ReflectionHelper.PrintNameVal(() => MutexNameLegal),
                     ReflectionHelper.PrintNameVal(() => timeToWait)
                     );
+            }
+
+            if (lockAndThrow && !m_OwnsMutex)
+            {
+                throw new TimeoutException(string.Format("Could not lock mutex {0} within {1}", MutexNameLegal, timeToWait));
             }
         }
 

@@ -95,7 +95,7 @@ namespace NorneVio
         }
 
 
-        public SoLockCloudFile(FendaDorHost host, CloudFileType cloudFileType, string contextID)
+        public SoLockCloudFile(FendaDorHost host, CloudFileType cloudFileType, string contextID = "")
         {
             m_host = host;
             m_remoteFS = host.CloudFS;

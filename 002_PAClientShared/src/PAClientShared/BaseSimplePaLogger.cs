@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading;
 using System.Linq.Expressions;
-using G;
+using static PAClientShared.G;
 
 namespace PAClientShared
 {
@@ -75,12 +75,15 @@ namespace PAClientShared
         public string LoggerName = String.Empty;
 
         /// <summary>
-        /// Optional:  Used by derived class to get subloggers.
+        /// A copy of this logger named "LoggerName.logID"; it writes to the same queues and file.
+        /// Derived classes may override to route subloggers elsewhere.
         /// </summary>
         /// <returns></returns>
         public virtual IPALog GetSubLogger( string logID)
         {
-            return null;
+            BaseSimplePaLogger sub = (BaseSimplePaLogger)MemberwiseClone();
+            sub.LoggerName = LoggerName + "." + logID;
+            return sub;
         }
 
         /// <summary>
@@ -128,7 +131,7 @@ namespace PAClientShared
 
                     // Errors and warnings also get their own queues, in addition to recentLog
                     // below.
-                    if (thisLogLevel == PALogLevel.ERR)
+                    if (thisLogLevel == PALogLevel.Error)
                     {
                         lock (recentErrors)
                         {
@@ -150,7 +153,7 @@ namespace PAClientShared
                         }
                     }
 
-                    if (thisLogLevel == PALogLevel.WARN)
+                    if (thisLogLevel == PALogLevel.Warn)
                     {
                         lock (recentWarnings)
                         {
@@ -257,22 +260,22 @@ namespace PAClientShared
 
         public void Debug( string fmt )
         {
-            LogIt( PALogLevel.DBG, fmt);
+            LogIt( PALogLevel.Debug, fmt);
         }
 
         public void DebugFormat(String fmt, params object[] args)
         {
-            LogIt(PALogLevel.DBG, string.Format(fmt, args));
+            LogIt(PALogLevel.Debug, string.Format(fmt, args));
         }
 
         public void Error( string fmt)
         {
-            LogIt( PALogLevel.ERR, fmt);
+            LogIt( PALogLevel.Error, fmt);
         }
 
         public void ErrorFormat(String fmt, params object[] args)
         {
-            LogIt(PALogLevel.ERR, string.Format(fmt, args));
+            LogIt(PALogLevel.Error, string.Format(fmt, args));
         }
 
         /// <summary>
@@ -284,17 +287,19 @@ namespace PAClientShared
         /// <returns></returns>
         public virtual IPALog GetLogger( string loggerName)
         {
-            return null;
+            BaseSimplePaLogger named = (BaseSimplePaLogger)MemberwiseClone();
+            named.LoggerName = loggerName;
+            return named;
         }           
 
         public void Info( string fmt)
         {
-            LogIt( PALogLevel.INFO, fmt);
+            LogIt( PALogLevel.Info, fmt);
         }
 
         public void InfoFormat(String fmt, params object[] args)
         {
-            LogIt(PALogLevel.INFO, string.Format(fmt, args));
+            LogIt(PALogLevel.Info, string.Format(fmt, args));
         }
 
         public void LogAtLevel( Type declaringType, string msg, int logLevel)
@@ -312,12 +317,12 @@ namespace PAClientShared
 
         public void Warn( string fmt)
         {
-            LogIt( PALogLevel.WARN, fmt);
+            LogIt( PALogLevel.Warn, fmt);
         }
 
         public void WarnFormat(String fmt, params object[] args)
         {
-            LogIt(PALogLevel.WARN, string.Format(fmt, args));
+            LogIt(PALogLevel.Warn, string.Format(fmt, args));
         }
 
         /// <summary>
@@ -364,13 +369,13 @@ namespace PAClientShared
                 // avoid getting contention while enumerating the list as it could be changing while we iterate
                 switch (logLevel)
                 {
-                    case PALogLevel.WARN:
+                    case PALogLevel.Warn:
                         lock (recentWarnings)
                         {
                             entries = recentWarnings.ToArray();
                         }
                         break;
-                    case PALogLevel.ERR:
+                    case PALogLevel.Error:
                         lock (recentErrors)
                         {
                             entries = recentErrors.ToArray();
@@ -430,4 +435,19 @@ public interface IPALog
     /// </summary>
     /// <param name="logLevel"></param>
     void SetLevel( int logLevel);
+
+    /// <summary>
+    /// A logger named className (usually the calling class).
+    /// </summary>
+    IPALog GetLogger( string className);
+
+    /// <summary>
+    /// A logger for one log ID under this one.
+    /// </summary>
+    IPALog GetSubLogger( string logID);
+
+    /// <summary>
+    /// The most recent in-memory entries of the given level, newest first, up to about logSize characters.
+    /// </summary>
+    string GetMoreRecentEntries(int logSize, int logLevel);
 }

@@ -1,26 +1,16 @@
 using System;
 using System.Collections.Generic;
 
-using NorlaRia.PeNet.Common;
 
-using NorlaRia.PeNet.BusinessLogicComponentApi;
 
-using URLBuilder = NorlaRia.PeNet.WebSocketProviders.URLBuilder;
 
-using PAClientSharedApi;
 
 using System.Diagnostics;
 
 
-using PACX.CXLogger;
 using System.Linq;
 using MessagesPCL;
-using NorlaRia.PeNet.Common.StrongNaming;
 
-using DropTheseDealsJson = System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<DropTheseDealsHashType, System.Collections.Generic.List<string>>>;
-using BookmarkSerializedType = System.Collections.Generic.Dictionary<string, MessagesPCL.DirectCareBookmark>;
-using PeerCacheType = System.Collections.Generic.Dictionary<string, ZimagesJunkYardPeerCacheEntryType>;
-using PACX.InternalAPI.CXLoggerManagement;
 
 namespace PAClientShared
 {

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Reflection;
 using System.Diagnostics;
-using G = PACore.G;
+using G = PAClientShared.G;
 
 namespace PAClientShared
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MessagesPCL;
-using PAEmailInvitation;
-using PAStorage;
 
 namespace PAClientShared
 {
@@ -105,7 +103,7 @@ namespace PAClientShared
             JsonFileName = "ClientSettings.json";
             // FendaDorConfig.BaseFolder has to be set before any ClientSettings is built, because
             // the path is fixed here.
-            JsonFilePath = Path.Combine(PAStorage.FendaDorConfig.BaseFolder, JsonFileName);
+            JsonFilePath = Path.Combine(FendaDorConfig.BaseFolder, JsonFileName);
         }
 
         public bool SendEmailInvitation = true;

@@ -9,8 +9,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using PaCircleClient;
-using PaConstants;
 using Newtonsoft.Json.Linq;
 using System.Linq.Expressions;
 
@@ -39,6 +37,10 @@ namespace PAClientShared
         private object syncRoot = new object();
         public IPlatformSpecific PlatformSpecificHandler = null;
         public event EventHandler OnRejoinFileSyncStart;
+        internal void RaiseOnRejoinFileSyncStart(object sender)
+        {
+            OnRejoinFileSyncStart?.Invoke(sender, null);
+        }
         public event EventHandler OnReleaseChannelUpdated;
         public static DateTime ClientStarted = DateTime.UtcNow;
 
@@ -738,7 +740,7 @@ namespace PAClientShared
                         kvp.Value.Wakeup();
                         // After waking, every group announces this device under the machine name,
                         // so peers learn it is back.
-                        kvp.Value.SendMessage(MessageTypes.Announce, Environment.MachineName, MessageSubTypes.Wakeup);
+                        kvp.Value.SendMessage(MessageTypes.Wakeup, Environment.MachineName, MessageSubTypes.APresentationIsNotNeeded);
                     }
                 }
             }
@@ -752,7 +754,7 @@ namespace PAClientShared
 
         public static ISynchronizeInvoke ISyncInvoke { get; set; }
 
-        public static bool ValidateInvokeRequired(bool? expectedInvokeRequired)
+        public static bool ValidateInvokeRequired(bool? expectedInvokeRequired = null)
         {
             bool InvokeRequired = false;
 
@@ -810,7 +812,7 @@ namespace PAClientShared
                         // The job is saved to settings only when it is still pending, so
                         // background tasks can finish it later. A job that succeeded or failed is
                         // never stored.
-                        if(ret == RAVStatusType.WaitingResponse)
+                        if(ret == RAVStatusType.PENDING)
                         {
                             using (var mutex = new PaMutex(ClientSettings.MOD_SETTINGS_MUTEX, PaConstants.Threading.MUTEX_SHORT_WAIT, true))
                             {
@@ -822,11 +824,11 @@ namespace PAClientShared
                             drRes.AlwaysShowMessage = true;
                             log.Info(drRes.MessageText);
                         }
-                        else if(ret == RAVStatusType.Failed)
+                        else if(ret == RAVStatusType.FAILED)
                         {
                             Logging.LogSetErrorMessage(log, drRes, "There was an error joining the circle. Details:\r\n\r\n{0}", drRes.MessageText);
                         }
-                        else if(ret == RAVStatusType.Success)
+                        else if(ret == RAVStatusType.SUCCESS)
                         {
                             drRes.Result = true;
                             drRes.MessageText = "The circle has been joined successfully.";
@@ -867,24 +869,24 @@ namespace PAClientShared
 
         private RAVStatusType WaitForJoinResponse(InviteRequestJob job, dtoResult dtoRes)
         {
-            RAVStatusType ret = RAVStatusType.WaitingResponse;
+            RAVStatusType ret = RAVStatusType.PENDING;
             DateTime start = G.TimeFix.UtcNow;
             do
             {
                 string errMsg = string.Empty;
                 ret = ClientShared.Instance.m_clientBackgroundTasks.m_pendingInviteProcessor.CheckJob(job, out errMsg);
-                if (ret == RAVStatusType.Failed)
+                if (ret == RAVStatusType.FAILED)
                 {
                     log.WarnFormat("{0} got failed checking job status for {1}", new System.Diagnostics.StackFrame().GetMethod().Name, job.ToString());
                     dtoRes.MessageText = errMsg;
                     break;  //Exit loop and do nothing        
                 }
-                else if (ret == RAVStatusType.Success)
+                else if (ret == RAVStatusType.SUCCESS)
                 {
                     log.InfoFormat("{0} got success checking job status for {1}", new System.Diagnostics.StackFrame().GetMethod().Name, job.ToString());
                     break;  //Exit loop and do nothing                            
                 }
-                else if (ret == RAVStatusType.WaitingResponse)
+                else if (ret == RAVStatusType.PENDING)
                 {
                     // Checked only after CheckJob, with a 6 s wait between checks. Jobs are
                     // checked at about 0, 6, 12, 18 and 24 s; the one at 24 s is the first to see
@@ -897,7 +899,7 @@ namespace PAClientShared
                     else
                     {
                         // If shutdown cuts this wait short, the loop ends and returns
-                        // WaitingResponse.
+                        // PENDING.
                         SleepSafe(6000);
                     }
                 }

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 
-using G;
+using static PAClientShared.G;
 
-using PACCOMMONWINPROD;
 
 using MessagesPCL;
-using P4Exts;
 
 
 namespace PAClientShared
@@ -159,7 +157,7 @@ namespace PAClientShared
             try
             {
                 var js = new ChatEntryForJS();
-                js.MessageType = (int)MessageTypes.ChatTextPlain;
+                js.MessageType = (int)MessageTypes.MarkupText;
                 js.MarkupText = js.MarkupTextNotEnhanced = message;
                 js.MsgID = msgId = Guid.NewGuid().ToString();
                 js.MasterProfileID = string.Empty; //this has to go on last cause of no init
@@ -191,7 +189,7 @@ namespace PAClientShared
             try
             {
                 var js = new ChatEntryForJS();
-                js.MessageType = (int)MessageTypes.ChatTextPlain;
+                js.MessageType = (int)MessageTypes.MarkupText;
                 js.MarkupText = js.MarkupTextNotEnhanced = "Please wait while peer data is synced.";
                 js.MsgID = Guid.NewGuid().ToString();
                 js.MasterProfileID = string.Empty; //this has to go on last cause of no init
@@ -322,7 +320,7 @@ namespace PAClientShared
                         var m = m_CurrentMessages.Where(qry => qry.MsgID.EqualsInsensitive(msg.Context)).FirstOrDefault();
                         if (m != null)
                         {
-                            if (msg.MsgType == (int)MessageTypes.EditMarkupText)
+                            if (msg.MsgType == (int)MessageTypes.MessageMarkupTextEdited)
                             {
                                 m.MarkupTextNotEnhanced = msg.MarkupText;
                                 m.MarkupText = ClientShared.Instance.PlatformSpecificHandler.EnhanceMarkup(msg.MarkupText);
@@ -516,7 +514,7 @@ namespace PAClientShared
 
                 CheckMessageAge( msgIdBeingEdited, dtoResult, host); 
                 if ( dtoResult.Result)
-                    UserInterfaceShared.SendMarkupTextMessage(MessageTypes.EditMarkupText, UserInterfaceShared.GetMsgSubType(hostType), host, editedMarkup, channelId, msgIdBeingEdited, objectPath, string.Empty); //use msgIdBeingEdited as the context, so chatmessagehandler can match to AffectedMessageID
+                    UserInterfaceShared.SendMarkupTextMessage(MessageTypes.MessageMarkupTextEdited, UserInterfaceShared.GetMsgSubType(hostType), host, editedMarkup, channelId, msgIdBeingEdited, objectPath, string.Empty); //use msgIdBeingEdited as the context, so chatmessagehandler can match to AffectedMessageID
             }
             catch (Exception ex)
             {
@@ -556,7 +554,7 @@ namespace PAClientShared
                 CheckMessageAge( msgIdToDelete, ret, host);
                 if ( ret.Result)
                
-                    UserInterfaceShared.SendMarkupTextMessage(MessageTypes.DeleteMarkupText, UserInterfaceShared.GetMsgSubType(hostType), host, string.Empty, channelId, msgIdToDelete, objectPath, string.Empty);//use msgIdToEdit as the message context
+                    UserInterfaceShared.SendMarkupTextMessage(MessageTypes.MessageDeleted, UserInterfaceShared.GetMsgSubType(hostType), host, string.Empty, channelId, msgIdToDelete, objectPath, string.Empty);//use msgIdToEdit as the message context
             }
             catch (Exception ex)
             {
@@ -580,7 +578,7 @@ namespace PAClientShared
                     if ( ageMinutes > host.Settings.MaxAgeToEditDeleteMsg)
                         dto.Failed("This message is too old to be modified.");
                     else
-                        dto.Succeeded();
+                        dto.Succeeded(string.Empty);
                 }
             }
             catch (Exception ex)

@@ -1,5 +1,3 @@
-using PCLAppConfig;
-using PCLUtils;
 using System;
 
 namespace PAClientShared

@@ -1,5 +1,4 @@
 using System;
-using PACore;
 
 namespace PAClientShared
 {
@@ -60,7 +59,7 @@ namespace PAClientShared
 			return val;
 		}
 
-		public static int ToInt32(object o, int nDefault)
+		public static int ToInt32(object o, int nDefault = 0)
 		{
 			int val = nDefault;
 
@@ -78,7 +77,7 @@ namespace PAClientShared
 
 
 
-		public static long ToInt64(object o, long nDefault)
+		public static long ToInt64(object o, long nDefault = 0)
 		{
 			long val = nDefault;
 

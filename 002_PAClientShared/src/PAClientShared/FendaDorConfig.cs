@@ -8,9 +8,9 @@ using System.Text;
 using MessagesPCL;
 using Newtonsoft.Json;
 
-using G = PAClientShared.Globals;
-using PaConstants = PAClientShared.ApplicationLogic.Constants;
-using ChatStringManipulation = PAClientShared.ChatMsgParser.ChatStringManipulation;
+using G = PAClientShared.G;
+using PaConstants = PAClientShared.PaConstants;
+using ChatStringManipulation = NorneVio.ChatStringManipulation;
 
 namespace PAClientShared
 {
@@ -42,6 +42,14 @@ namespace PAClientShared
 		public static string DataFile(string fileName)
 		{
 			return Path.Combine(BaseFolder, fileName);
+		}
+
+		/// <summary>
+		/// Scheme and host of the cloud website: a loopback host is reached over plain http, any other over https.
+		/// </summary>
+		public static string CloudWebsiteBaseUri
+		{
+			get { return (new Uri("http://" + Settings.CloudWebsiteHost_v3).IsLoopback ? "http://" : "https://") + Settings.CloudWebsiteHost_v3; }
 		}
 
 		public static string FendaDorRelativeFilePath(FendaDorHost host, string fullPath)

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.IO;
 using System;
 using System.Collections.Generic;
-using PaLogger;
 using System.Diagnostics;
 using MessagesPCL;
 using System.Reflection;

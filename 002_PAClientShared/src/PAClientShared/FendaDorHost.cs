@@ -6,11 +6,10 @@ using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MessagesPCL;
-using MessagesPCL.SyncRelated;
+using static MessagesPCL.SyncRelated;
 using System.Security.Cryptography;
 using System.Linq;
 using System.Text.RegularExpressions;
-using PaGSyncLib;
 using System.Diagnostics;
 
 namespace PAClientShared
@@ -466,7 +465,7 @@ namespace PAClientShared
                     ((IMessagePushPop) m_cloudFS).Initialize(m_appFolder, FendaDorConfig.DeviceProfileID, AppID);
                     m_msgPusher.SetNewCloudRealTimeMessageCallback(NewCloudRealTimeMessageCallback);
                     log.InfoFormat ("{0}-{1} SetNewCloudRealTimeMessageCallback done",  new StackFrame().GetMethod().Name, AppID);
-                    SendMessageForThisDevice(MessageTypes.DeviceToDevice_UserOnline, MessageSubTypes.APresentationIsNotNeeded); // we want to post this message regardless
+                    SendMessageForThisDevice(MessageTypes.UserStatusOnline, MessageSubTypes.APresentationIsNotNeeded); // we want to post this message regardless
                     log.InfoFormat ("{0}-{1} posted user online message, async done",  new StackFrame().GetMethod().Name, AppID);
             });
             
@@ -579,7 +578,7 @@ namespace PAClientShared
                 
                 m_cloudFS.CancelActiveDownloads();
 
-                SendMessageForThisDevice(MessageTypes.DeviceToDevice_USER_IN_MANAGE_CIRCLE, MessageSubTypes.APresentationIsNotNeeded);
+                SendMessageForThisDevice(MessageTypes.UserStatusOffline, MessageSubTypes.APresentationIsNotNeeded);
                 Thread.Sleep(SLEEP_MS_WAITING_FOR_PASQL);
                 m_msgPusher.Shutdown();
                 FileMapManager.Stop();
@@ -609,7 +608,7 @@ namespace PAClientShared
 
                 // On a change to high priority, the background timer is rescheduled to fire in 2 s
                 // instead of waiting for its next 2-minute tick.
-                if (priorityChange && (m_syncPriority == SyncPriority.PRIORITY_HIGH))
+                if (priorityChange && (m_syncPriority == SyncPriority.Foreground))
                 {
                     if (m_BackgroundTimer != null)
                     {
@@ -634,7 +633,7 @@ namespace PAClientShared
             if (Stopped) return; // extra protection against cpu/disk usage 
 
             #region startup cleanup
-            if (m_syncPriority == SyncPriority.PRIORITY_HIGH)
+            if (m_syncPriority == SyncPriority.Foreground)
             {
                 // update users who just turned green
                 PeerCache.UpdatePeerStatus();
@@ -657,7 +656,7 @@ namespace PAClientShared
             {
                 if (Stopped) return;
 
-                if (m_syncPriority == SyncPriority.PRIORITY_HIGH)
+                if (m_syncPriority == SyncPriority.Foreground)
                 {
                     if (this.FileMapManager != null)
                     {
@@ -1064,7 +1063,7 @@ namespace PAClientShared
                                                           {
                                                             // Bypass normal method of TripleBlastRecordJsonMessage because host isn't created yet
                                                             newHost2.SoMgr.SCU_CircleAddUpdate(circ, true);
-                                                            newHost2.TripleBlastRecordJsonMessage(MessageTypes.VNextAddCircle, circ);
+                                                            newHost2.TripleBlastRecordJsonMessage(MessageTypes.CircleAddUpdate, circ);
                                                           }).Wait();
 
                                 // #568 - Force sync for circles. Even if publishing didn't happen yet, essential to keep this here 
@@ -1110,7 +1109,7 @@ namespace PAClientShared
                     Task.Factory.StartNew(() => 
                                               {
                                                   SoMgr.SCU_CircleAddUpdate(s, false);
-                                                  TripleBlastRecordJsonMessage(MessageTypes.VNextAddCircle, s);
+                                                  TripleBlastRecordJsonMessage(MessageTypes.CircleAddUpdate, s);
                                               }).Wait();
 
                     // #568 - Force sync for circles. Even if publishing didn't happen yet, essential to keep this here 
@@ -1142,7 +1141,7 @@ namespace PAClientShared
                 Task.Factory.StartNew(() => 
                                           {
                                               SoMgr.SCU_ChannelAddUpdatePrivate (cs);
-                                              TripleBlastRecordJsonMessage(MessageTypes.VnextAddChannel, cs);
+                                              TripleBlastRecordJsonMessage(MessageTypes.ChannelAddUpdate, cs);
                                           }).Wait();
             }
 
@@ -1320,7 +1319,7 @@ namespace PAClientShared
                     Task.Factory.StartNew(() => 
                                               {
                                                   SoMgr.SCU_ChannelMembersManage(dto, ret);
-                                                  TripleBlastRecordJsonMessage(MessageTypes.VnextTopicMemberManage, dto);
+                                                  TripleBlastRecordJsonMessage(MessageTypes.ChannelMembersManage, dto);
                                               }).Wait();
                 }
                 catch (Exception ex)
@@ -1359,7 +1358,7 @@ namespace PAClientShared
                     Task tmp = Task.Factory.StartNew(() =>
                     {
                         SoMgr.SCU_ChannelMembersManage(dto, ret);
-                        TripleBlastRecordJsonMessage(MessageTypes.VnextTopicMemberManage, dto);
+                        TripleBlastRecordJsonMessage(MessageTypes.ChannelMembersManage, dto);
                     });
 
                     #region #664 Instruct UI to wait after a short while, until file sync completes before doing File Access
@@ -1423,7 +1422,7 @@ namespace PAClientShared
                     {
                         Task.Factory.StartNew(() =>
                         {
-                            TripleBlastRecordJsonMessage(MessageTypes.VnextMasterProfileDeviceManage, gmmDevices);
+                            TripleBlastRecordJsonMessage(MessageTypes.MasterProfileDeviceManage, gmmDevices);
                             SoMgr.SCU_MasterProfileDeviceManage(gmmDevices);
                         }).Wait();
                     }
@@ -1437,7 +1436,7 @@ namespace PAClientShared
 
                     Task.Factory.StartNew(() => 
                                               {
-                                                  TripleBlastRecordJsonMessage(MessageTypes.VnextCircleMemberManage, gmmCircleMember);
+                                                  TripleBlastRecordJsonMessage(MessageTypes.CircleMembersManage, gmmCircleMember);
                                                   SoMgr.SCU_CircleMembersManage(gmmCircleMember);
                                               }).Wait();
 
@@ -1474,7 +1473,7 @@ namespace PAClientShared
                     Task.Factory.StartNew(() => 
                                               {
                                                   SoMgr.SCU_MasterProfileDeviceManage(gmmCircleMember);
-                                                TripleBlastRecordJsonMessage(MessageTypes.VnextMasterProfileDeviceManage, gmmCircleMember);
+                                                TripleBlastRecordJsonMessage(MessageTypes.MasterProfileDeviceManage, gmmCircleMember);
                                               }).Wait();
 
                     ret.UnBlockUI = true;
@@ -1526,7 +1525,7 @@ namespace PAClientShared
                     Task t = Task.Factory.StartNew(() => 
                         {
                             SoMgr.SCU_ChannelMembersManage(dto, ret); // does an access memlist with false param (always assume we're not peered)
-                            TripleBlastRecordJsonMessage(MessageTypes.VnextTopicMemberManage, dto);
+                            TripleBlastRecordJsonMessage(MessageTypes.ChannelMembersManage, dto);
                         });
 
                     log.Info("Waiting");
@@ -1591,7 +1590,7 @@ namespace PAClientShared
                     Task.Factory.StartNew(() => 
                                               {
                                                   SoMgr.SCU_ChannelMembersManage(dto, ret);
-                                                TripleBlastRecordJsonMessage(MessageTypes.VnextTopicMemberManage, dto);
+                                                TripleBlastRecordJsonMessage(MessageTypes.ChannelMembersManage, dto);
                                               }).Wait();
                 }
                 catch(Exception ex)
@@ -1627,7 +1626,7 @@ namespace PAClientShared
                     Task.Factory.StartNew(() => 
                                               {
                                                   SoMgr.SCU_ChannelMembersManage(dto, ret);
-                                                TripleBlastRecordJsonMessage(MessageTypes.VnextTopicMemberManage, dto);
+                                                TripleBlastRecordJsonMessage(MessageTypes.ChannelMembersManage, dto);
                                               }).Wait();
                 }
                 catch(Exception ex)
@@ -2103,7 +2102,7 @@ namespace PAClientShared
                     Task.Factory.StartNew(() => 
                                               {
                                                 SoMgr.SCU_ChannelAddUpdatePublicSettings(s);
-                                                TripleBlastRecordJsonMessage(MessageTypes.VnextAddChannel, s);
+                                                TripleBlastRecordJsonMessage(MessageTypes.ChannelAddUpdate, s);
                                               }).Wait();
 
                     ret.Result = true;
@@ -2143,7 +2142,7 @@ namespace PAClientShared
 
                                                           // Send a message to update UI for other nodes
                                                           string fileDetailsJson = FileDetailsForMessage.FileDetailsJson(c);
-                                                          SaveMessageSendEncrypted(MessageTypes.FileDeletedMessageFromPeer, MessageSubTypes.APresentationIsNotNeeded, string.Empty,
+                                                          SaveMessageSendEncrypted(MessageTypes.FileDelete, MessageSubTypes.APresentationIsNotNeeded, string.Empty,
                                                                 chanSettings.PublicSettings.ID, string.Empty, c.FmapID, string.Empty, fileDetailsJson);
 
                                                           ret.Result = true;
@@ -2619,11 +2618,11 @@ namespace PAClientShared
                     {
                         if (msg.IsChatMsg())
                         {
-                            if (msg.MsgType == (int)MessageTypes.MarkupTextDelete)
+                            if (msg.MsgType == (int)MessageTypes.MessageDeleted)
                             {
                                 deletedMsgs.Add(msg);
                             }
-                            if (msg.MsgType == (int)MessageTypes.MarkupTextUpdate)
+                            if (msg.MsgType == (int)MessageTypes.MessageMarkupTextEdited)
                             {
                                 updatedMsgs.Add(msg);
                             }
@@ -2933,7 +2932,7 @@ namespace PAClientShared
                     if (DateTime.UtcNow.Subtract(m_LastBroadcastFileSyncNow).TotalSeconds > NUMBER_OF_SECONDS_TO_WAIT_BEFORE_TRIGGERING_REMOTE_EVENT)
                     {
                         MessageWithUserID msg = new MessageWithUserID();
-                        msg.MsgType    = (int)MessageTypes.DeviceToDevice_FileSyncNow;
+                        msg.MsgType    = (int)MessageTypes.FileSyncNow;
                         msg.MsgTime    = G.TimeFix.UtcNow;
                         msg.AppID      = AppID;
                         msg.UserID     = FendaDorConfig.DeviceProfileID;
@@ -3981,7 +3980,7 @@ namespace PAClientShared
                     {
                         if (isSelectiveDownloadAware)
                         {
-                            ClientShared.Instance.ReplicationBehaviorUpdate(AppID, fileRec.GetBaseRevisionID(), PaObjectType.PaObjectTypeCircleFile, FileReplicateBehavior.EnsureAvailableNowPossiblyGroomLater);
+                            ClientShared.Instance.ReplicationBehaviorUpdate(AppID, fileRec.GetBaseRevisionID(), PaObjectType.FileMap, FileReplicateBehavior.EnsureAvailableNowPossiblyGroomLater);
 
                             result.Result            = true;
                             result.StringData1       = "FILE_NOT_ON_DISK_ONDEMAND_SYNC_INITIATED";
@@ -4214,7 +4213,7 @@ namespace PAClientShared
                         string newerFmapID = ret.StringData1;
                         FileRecord newerFrec = GetGlobalFileRecordFromFMAP(newerFmapID);
                         string fileDetailsJson = FileDetailsForMessage.FileDetailsJson(newerFrec);
-                        SaveMessageSendEncrypted(MessageTypes.FileRevisionAddedForVnext, 
+                        SaveMessageSendEncrypted(MessageTypes.FileNewRevision, 
                                                  MessageSubTypes.APresentationIsNotNeeded,
                                                  string.Empty, 
                                                  channelID, 
@@ -4431,7 +4430,7 @@ namespace PAClientShared
                         FileMetadataUpdateCloud(channelID, metadata, frec);
 
                         string fileDetailsJson = FileDetailsForMessage.FileDetailsJson(frec);
-                        SaveMessageSendEncrypted(MessageTypes.FileSharedForVnext, 
+                        SaveMessageSendEncrypted(MessageTypes.FileAdd, 
                                                  MessageSubTypes.APresentationIsNotNeeded,
                                                  string.Empty, 
                                                  channelID, 
@@ -4502,7 +4501,7 @@ namespace PAClientShared
                             FileMetadataUpdateCloud(channelID, metadata, frec);
 
                             string fileDetailsJson = FileDetailsForMessage.FileDetailsJson(frec);
-                            SaveMessageSendEncrypted(MessageTypes.FileSharedForVnext, 
+                            SaveMessageSendEncrypted(MessageTypes.FileAdd, 
                                                      MessageSubTypes.APresentationIsNotNeeded,
                                                      string.Empty, 
                                                      channelID, 

@@ -1,5 +1,4 @@
 using MessagesPCL;
-using Java.Util;
 using Newtonsoft.Json;
 
 namespace PAClientShared

@@ -6,8 +6,7 @@ using System.IO;
 using System.Reflection;
 using System.Diagnostics;
 using MessagesPCL;
-using G = PACore.G;
-using PACore;
+using G = PAClientShared.G;
 
 namespace PAClientShared
 {

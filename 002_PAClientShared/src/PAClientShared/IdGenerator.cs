@@ -1,7 +1,7 @@
 using System.Text;
 using System.Security.Cryptography;
 using System;
-using G;
+using static PAClientShared.G;
 
 
 using System.Linq.Expressions;

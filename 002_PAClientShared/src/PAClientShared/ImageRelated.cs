@@ -3,7 +3,6 @@ using System.IO;
 using System.Diagnostics;
 using System.Linq.Expressions;
 
-using PAStringLib;
 
 namespace PAClientShared
 {

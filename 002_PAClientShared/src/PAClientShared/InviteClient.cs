@@ -7,7 +7,7 @@ using System.Text;
 
 using MessagesPCL;
 
-using G;
+using static PAClientShared.G;
 
 using Newtonsoft.Json;
 
@@ -44,7 +44,7 @@ namespace PAClientShared
             {
                 log.InfoFormat("{0} email:{1} smsNumber:{2} inviteID:{3}", new StackFrame().GetMethod().Name, dto.EmailAddress, dto.SMSNumber, dto.InviteID );
 
-                string url = string.Format(@"https://{0}/Invite.ashx?t={1}", FendaDorConfig.Settings.CloudWebsiteHost_v3, "invite-send");
+                string url = string.Format(@"{0}/Invite.ashx?t={1}", FendaDorConfig.CloudWebsiteBaseUri, "invite-send");
 
                 string privateKey = FendaDorConfig.PrivateKey;
                 // Without a device private key no request is made. The error text is set through
@@ -109,7 +109,7 @@ namespace PAClientShared
             {
                 log.InfoFormat("{0} inviteID:{1}", new StackFrame().GetMethod().Name, inviteID );
 
-                string url = string.Format(@"https://{0}/Invite.ashx?t={1}", FendaDorConfig.Settings.CloudWebsiteHost_v3, "sms-send" );
+                string url = string.Format(@"{0}/Invite.ashx?t={1}", FendaDorConfig.CloudWebsiteBaseUri, "sms-send" );
 
                 dtoInvite dtoInvite = new dtoInvite
                 {
@@ -141,7 +141,7 @@ namespace PAClientShared
             {
                 log.InfoFormat("{0} {1}", new StackFrame().GetMethod().Name, ReflectionHelper.PrintNameVal(()=>inviteID, false));
 
-                string url = string.Format(@"https://{0}/Invite.ashx?t={1}", FendaDorConfig.Settings.CloudWebsiteHost_v3, "invite-phone-hint" );
+                string url = string.Format(@"{0}/Invite.ashx?t={1}", FendaDorConfig.CloudWebsiteBaseUri, "invite-phone-hint" );
 
                 // Codes are matched uppercase and without spaces, so "ab c4" is sent as "ABC4".
                 // The log line above still shows the raw input.

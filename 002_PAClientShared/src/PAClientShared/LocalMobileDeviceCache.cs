@@ -36,7 +36,7 @@ namespace PAClientShared
                             {
                                 if (dpm.DeviceJoinStatus == MemberJoinStatus.Member_Joined)
                                 {
-                                    if (dpm.Platform == DevicePlatform.Android || dpm.Platform == DevicePlatform.IOS)
+                                    if (dpm.Platform == DevicePlatform.PLATFORM_ANDROID || dpm.Platform == DevicePlatform.PLATFORM_IOS)
                                     {
                                         // The same device can appear in several circles, so IDs
                                         // are de-duplicated.

@@ -197,7 +197,7 @@ namespace PAClientShared
                 // value from config is always kept.
                 if (theMPF.MasterProfileDisplayName.IsNullEmpty())
                 {
-                    if (dp == DevicePlatform.Mac) // Gets a valid default for macs
+                    if (dp == DevicePlatform.PLATFORM_MAC) // Gets a valid default for macs
                     {
                         theMPF.MasterProfileDisplayName = Environment.UserName;
                     }
@@ -211,7 +211,7 @@ namespace PAClientShared
                 theMPF.MasterProfileUserName = FendaDorConfig.Settings.MostRecentMasterProfileSettings.MasterProfileUserName;
                 if (theMPF.MasterProfileUserName.IsNullEmpty())
                 {
-                    if (dp == DevicePlatform.Mac) // Gets a valid default for macs
+                    if (dp == DevicePlatform.PLATFORM_MAC) // Gets a valid default for macs
                     {
                         theMPF.MasterProfileUserName = Environment.UserName;
                     }
@@ -309,7 +309,7 @@ namespace PAClientShared
             {
                 // Only iOS and Android devices with Member_Joined status count. Invited or
                 // indeterminate mobile devices are ignored.
-                retval = (this.MasterProfileDeviceProfiles.Where(qry => (qry.Platform == DevicePlatform.iOS || qry.Platform == DevicePlatform.Android) && qry.DeviceJoinStatus == MemberJoinStatus.Member_Joined)).FirstOrDefault() != null;
+                retval = (this.MasterProfileDeviceProfiles.Where(qry => (qry.Platform == DevicePlatform.PLATFORM_IOS || qry.Platform == DevicePlatform.PLATFORM_ANDROID) && qry.DeviceJoinStatus == MemberJoinStatus.Member_Joined)).FirstOrDefault() != null;
             }
             catch (Exception ex)
             {
@@ -372,6 +372,27 @@ namespace PAClientShared
             {
                 EH.StdLogException(log, ex, ReflectionHelper.PrintNameVal(() => entry));
             }
+        }
+
+        /// <summary>
+        /// The thumbnail image decoded from MasterProfileImageThumbnailBase64; empty when there is
+        /// none or it does not decode.
+        /// </summary>
+        public byte[] GetMasterProfileImageBytesSafe()
+        {
+            byte[] imageBytes = new byte[0];
+            try
+            {
+                if (this.MasterProfileImageThumbnailBase64.NotNullEmpty())
+                {
+                    imageBytes = Convert.FromBase64String(this.MasterProfileImageThumbnailBase64);
+                }
+            }
+            catch (Exception ex)
+            {
+                EH.StdLogException(log, ex, ReflectionHelper.PrintNameVal(() => MasterProfileID, false));
+            }
+            return imageBytes;
         }
 
         public void PopulateValues(Dictionary<string, object> vals)
@@ -449,7 +470,7 @@ namespace PAClientShared
         /// <summary>
         /// Windows is the default until the platform is set explicitly.
         /// </summary>
-        public DevicePlatform Platform = DevicePlatform.Windows;
+        public DevicePlatform Platform = DevicePlatform.PLATFORM_WINDOWS;
         public MemberJoinStatus DeviceJoinStatus = MemberJoinStatus.Member_Indeterminate;
     }
 

@@ -1,7 +1,7 @@
 using System;
 using MessagesPCL;
 using Newtonsoft.Json;
-using G = PACore.G;
+using G = PAClientShared.G;
 
 namespace PAClientShared
 {

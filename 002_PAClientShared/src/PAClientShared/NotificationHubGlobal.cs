@@ -15,6 +15,15 @@ namespace PAClientShared
 {
     public class NotificationHubGlobal
     {
+        /// <summary>
+        /// Message types handled before ordinary chat messages; Dismissal is the type
+        /// SendRealTimeDismissal sends.
+        /// </summary>
+        public enum SpecialMsgTypes
+        {
+            Dismissal = (int)MessageTypes.NotificationDismissed
+        }
+
         private static IPALog m_log = null;
         private NotificationHubLocalDb NotifHubLocalDb = null;
 
@@ -125,7 +134,7 @@ namespace PAClientShared
                 {
                     // On iOS the registration is marked complete without calling the service, so
                     // later ticks skip it entirely.
-                    if (DeviceProfileInfo.GetDevicePlatform() == DevicePlatform.iOS)
+                    if (DeviceProfileInfo.GetDevicePlatform() == DevicePlatform.PLATFORM_IOS)
                     {
                         // we don't do this for iOS
                         m_registerDeviceMPNComplete = true;
@@ -348,7 +357,7 @@ namespace PAClientShared
                     {
                         // Entries stored without an object type have it filled in on the stored
                         // record itself, not on a copy, while the mutex is held.
-                        if (match.paqre_PaObjectType == PaObjectType.Undefined)
+                        if (match.paqre_PaObjectType == PaObjectType.ContextIndeterminate)
                         {
                             // attempt to sync everything up
                             match.paqre_PaObjectType = PaConverters.GetPaObjectTypeForOldNotification(match);
@@ -710,7 +719,7 @@ namespace PAClientShared
                 if (ClientShared.Instance.FendaDors.ContainsKey(entry.paqre_AppID))
                 {
                     FendaDorHost host = ClientShared.Instance.FendaDors[entry.paqre_AppID];
-                    host.SendTransientEncrypted(MessageTypes.PAJSONCLIENT, MessageSubTypes.NOTIFICATION_DISMISSAL, entry.paqre_SourceMsgID, string.Empty, host.GetMasterID(), string.Empty, string.Empty, string.Empty, false);
+                    host.SendTransientEncrypted(MessageTypes.NotificationDismissed, MessageSubTypes.NOTIFICATION_DISMISSAL, entry.paqre_SourceMsgID, string.Empty, host.GetMasterID(), string.Empty, string.Empty, string.Empty, false);
                 }
             }
             catch (Exception ex)

@@ -8,8 +8,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
-using PAModelsPCL;
-using PASyncServiceCoreCommon;
 using MessagesPCL;
 
 namespace PAClientShared
@@ -34,7 +32,7 @@ namespace PAClientShared
         public NotificationHubSharedDb NotifDismissalsCached = null;
         private FendaDorHost Host = null;
 
-        public MessagesPCL.DevicePlatform MyDevicePlatformCached = MessagesPCL.DevicePlatform.None;
+        public MessagesPCL.DevicePlatform MyDevicePlatformCached = MessagesPCL.DevicePlatform.PLATFORM_UNSPECIFIED;
 
         /// <summary>
         /// The constructor's default stays in place until UpdateCachedMPF runs. After that it holds
@@ -221,9 +219,9 @@ namespace PAClientShared
                 // Any platform other than Desktop, iOS or Android leaves the setting empty, and
                 // DoesRuleMatch returns false for an empty setting.
                 string notifSetting = string.Empty;
-                if (MyDevicePlatformCached == MessagesPCL.DevicePlatform.Desktop)
+                if (MyDevicePlatformCached == MessagesPCL.DevicePlatform.PLATFORM_WINDOWS)
                     notifSetting = m_NotifSettingGlobal.ComputerKeywordMatch;
-                else if (MyDevicePlatformCached == MessagesPCL.DevicePlatform.iOS || MyDevicePlatformCached == MessagesPCL.DevicePlatform.Android)
+                else if (MyDevicePlatformCached == MessagesPCL.DevicePlatform.PLATFORM_IOS || MyDevicePlatformCached == MessagesPCL.DevicePlatform.PLATFORM_ANDROID)
                     notifSetting = m_NotifSettingGlobal.MobileKeywordMatch;
 
                 if (DoesRuleMatch(notifSetting, msg))

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Linq.Expressions;
 
 using MessagesPCL;
-using PAModelsShared;
 
 namespace PAClientShared
 {
@@ -98,14 +97,14 @@ namespace PAClientShared
             string message = string.Empty;
             // Only comment and image messages get text. Every other type yields an empty message.
             MessageTypes msgType = (MessageTypes)msg.MsgType;
-            if (MessageTypes.MessageTypeComment == msgType)
+            if (MessageTypes.MarkupText == msgType)
             {
                 // The comment excerpt is cut to MAX_EXCERPT_LEN with "..." in the middle before
                 // the file prefix is added.
                 message = msg.MarkupText.TruncateWithMessageInMiddle(MAX_EXCERPT_LEN, "...");
                 TransformSpecialMessageTypesForNotifications(ref message, msg, host);
             }
-            else if (MessageTypes.MessageTypeImage == msgType)
+            else if (MessageTypes.ImageBase64 == msgType)
             {
                 message = "[an image was added]";
                 TransformSpecialMessageTypesForNotifications(ref message, msg, host);

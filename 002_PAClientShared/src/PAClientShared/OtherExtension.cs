@@ -1,5 +1,4 @@
 using System;
-using PACore;
 using System.Collections.Generic;
 
 namespace PAClientShared

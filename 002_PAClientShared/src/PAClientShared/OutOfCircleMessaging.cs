@@ -177,7 +177,7 @@ namespace PAClientShared
                 //but json serialization from server side DID surround the content with quote marks
                 //which throws it to the catch statement right above
                 var audacity = new StringMessage();
-                audacity.MessageType = (int)OutOfCircleMessageType.TextMessage;
+                audacity.MessageType = (int)OutOfCircleMessageType.StringMessage;
                 audacity.MsgTime = em.MsgDate;
                 audacity.RecNo = em.MsgID;
                 audacity.Msg = jsonStr;
@@ -198,10 +198,10 @@ namespace PAClientShared
                     case OutOfCircleMessageType.CustomerCodeRequest:
                         oocmPart = JsonConvert.DeserializeObject<CustomerCodeRequest>(jsonStr);
                     break;
-                    case OutOfCircleMessageType.TextMessage:
+                    case OutOfCircleMessageType.StringMessage:
                         oocmPart = JsonConvert.DeserializeObject<StringMessage>(jsonStr);
                     break;
-                    case OutOfCircleMessageType.CustomerCodeResponse:
+                    case OutOfCircleMessageType.CustomerCodeDelivery:
                         oocmPart = JsonConvert.DeserializeObject<CustomerCodeDelivery>(jsonStr);
                     break;
                 }
@@ -228,7 +228,7 @@ namespace PAClientShared
         {
             //only customer codes have immediate consequences for storing
             //generic messages are to be offered up to the user
-            if(oocm.MessageType == (int)OutOfCircleMessageType.CustomerCodeResponse)
+            if(oocm.MessageType == (int)OutOfCircleMessageType.CustomerCodeDelivery)
             {
                 // This cast holds only because DecryptOOCM parses CustomerCodeResponse bodies as
                 // CustomerCodeDelivery.

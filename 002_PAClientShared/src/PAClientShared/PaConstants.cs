@@ -68,7 +68,7 @@ namespace PAClientShared
             }
 
             public const string CLOUD_SERVICE_BUS_DEFAULT_ADDRESS = "sb://messagebus.example";
-            public const string SERVER_URI_FMT = "https://{0}/Invite.ashx?t={1}";
+            public const string SERVER_URI_FMT = "{0}/Invite.ashx?t={1}";   // {0} = FendaDorConfig.CloudWebsiteBaseUri
         }
 
         /// <summary>

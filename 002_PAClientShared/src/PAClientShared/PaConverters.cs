@@ -329,13 +329,13 @@ namespace PAClientShared
             return GetPaObjectTypeForMarkupTextRelatedMessage(msg.ToSavedMessage());
         }
         /// <summary>
-        /// Older entries may carry NONE. A path and a context together imply an image comment;
+        /// Older entries may carry ContextIndeterminate (no type stored). A path and a context together imply an image comment;
         /// anything else is treated as a post.
         /// </summary>
         public static PaObjectType GetPaObjectTypeForOldNotification(PaQueryResultEntry entry )
         {
             PaObjectType result = entry.paqre_PaObjectType;
-            if (entry.paqre_PaObjectType == PaObjectType.NONE)
+            if (entry.paqre_PaObjectType == PaObjectType.ContextIndeterminate)
             {
                 if (entry.paqre_ObjectPath.NotNullEmpty() && entry.paqre_Context.NotNullEmpty())
                 {
@@ -351,7 +351,7 @@ namespace PAClientShared
 
         public static PaObjectType GetPaObjectTypeForMarkupTextRelatedMessage( SavedMessage sm )
         {
-            PaObjectType result = PaObjectType.NONE;
+            PaObjectType result = PaObjectType.ContextIndeterminate;
             try
             {
                 MessageSubTypes mst = (MessageSubTypes)sm.MessageSubType;
@@ -387,7 +387,7 @@ namespace PAClientShared
                 }
                 else
                 {
-                    // Unhandled subtypes return NONE.
+                    // Unhandled subtypes return ContextIndeterminate.
                     EH.StdLog("DEVELOPER: Why did we encounter a MessageSubType not being handled?", log,
                         70000, null, true, null, new object[] { ReflectionHelper.PrintNameVal(() => sm, false) });
 
@@ -396,7 +396,7 @@ namespace PAClientShared
             catch ( Exception ex)
             { 
                 // On an exception, such as a null message, this falls back to a post instead of
-                // NONE.
+                // ContextIndeterminate.
                 result = PaObjectType.POSTPIECEOFCONTENT;
                 EH.StdLog("DEVELOPER: Why did we encounter an exception? ", log,
                     70000, ex, true, null, new object[] { ReflectionHelper.PrintNameVal(() => sm, false) });

@@ -1,5 +1,4 @@
 using MessagesPCL;
-using PaLogger;
 using System;
 using System.Collections.Generic;
 

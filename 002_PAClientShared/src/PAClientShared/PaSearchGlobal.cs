@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using CloudApiPublic.Static;
 using MessagesPCL;
-using PAEmailInvitation;
-using PAExtension.Windows;
-using PAStorage;
 
 namespace PAClientShared
 {

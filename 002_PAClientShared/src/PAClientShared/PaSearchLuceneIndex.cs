@@ -5,10 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Lucene.Net.Analysis;
+using Lucene.Net.Analysis.Core;
+using Lucene.Net.Analysis.Miscellaneous;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
 using Lucene.Net.Documents;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
 using Lucene.Net.Util;
@@ -35,7 +38,7 @@ namespace PAClientShared
 
         private System.Threading.Thread m_mainThread;
         private System.Threading.Timer m_timer;
-        internal StandardAnalyzer analyzer;
+        internal Analyzer analyzer;
         private IndexWriter _Writer;
         public bool IsReady = true;
         private bool m_indexEnabled = true;
@@ -69,7 +72,8 @@ namespace PAClientShared
                 // The new version is saved at once, so this happens once per version change.
                 CheckIndexVersion();
                 
-                analyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30);
+                // Id fields are analyzed as one whole term, so a query by id (or a document re-added after a lookup) matches its id exactly.
+                analyzer = new PerFieldAnalyzerWrapper(new StandardAnalyzer(LuceneVersion.LUCENE_48), new[] { "uuid", "appid", "channelid", "objectpath", "contextpath", "mpfid" }.ToDictionary(f => f, f => (Analyzer)new KeywordAnalyzer()));
 
                 InitializeWriterModifier();
 
@@ -441,7 +445,7 @@ namespace PAClientShared
                 bool bAddText = true;
 
                 string addThisTxt = smCopy.MarkupText;
-                if (paObjectType == PaObjectType.DocComment) // adding file-name to document comments, does not seem to throw off the matching
+                if (paObjectType == PaObjectType.ContextDocumentComment) // adding file-name to document comments, does not seem to throw off the matching
                 {
                     // check our assumption to see if we need to revise this logic
                     if ( (sm.ObjectPath.IsNullEmpty()) ||
@@ -544,7 +548,7 @@ namespace PAClientShared
                 AddFieldIfNotNull(doc, "mpfid", mpfId, Field.Store.YES, Field.Index.NOT_ANALYZED, doCostlyUpdateInPlace);
                 AddFieldIfNotNull(doc, "contents", content, Field.Store.YES, Field.Index.ANALYZED, doCostlyUpdateInPlace); 
                 // The empty string only gets past the null check. The field is written as a
-                // NumericField holding the integer value of paObjectType.
+                // Int32Field holding the integer value of paObjectType.
                 AddFieldIfNotNull(doc, "padoctype", string.Empty, Field.Store.YES, Field.Index.ANALYZED, doCostlyUpdateInPlace, true, (int)paObjectType); 
                 AddFieldIfNotNull(doc, "createdateutc", GetDateStringIfNotNull(dtCreate), Field.Store.YES, Field.Index.NOT_ANALYZED, doCostlyUpdateInPlace);
                 AddFieldIfNotNull(doc, "lastmoddateautc", GetDateStringIfNotNull(dtMod), Field.Store.YES, Field.Index.NOT_ANALYZED, doCostlyUpdateInPlace); 
@@ -711,7 +715,7 @@ namespace PAClientShared
             if (validMsgTypes.Contains(sm.MessageType))
             {
                 if ((sm.MessageType == (int)MessageTypes.PersistentAnnounceFileObject) ||  // a new file handled by markuptext
-                    (sm.MessageType == (int)MessageTypes.MessageType))                     // either (1) user entered text or (2) doc comment handled by markuptext
+                    (sm.MessageType == (int)MessageTypes.MarkupText))                     // either (1) user entered text or (2) doc comment handled by markuptext
                 {
                     // new pad or doc comments
 
@@ -719,7 +723,7 @@ namespace PAClientShared
 
                     bDone = AddMarkuptextDocument( host, sm, mp?.MasterProfileID);
                 }
-                else if (sm.MessageType == (int)MessageTypes.MessageDelete)
+                else if (sm.MessageType == (int)MessageTypes.MessageDeleted)
                 {
                     // PAD comment. We don't want these visible via search but at the same time, we don't remove them from database 
                     DeleteDocument(sm.Context, logErrorIfNoCanFind:true); // context stores the ID of the message that was deleted
@@ -1204,7 +1208,7 @@ namespace PAClientShared
                     // A write.lock left by a process that ended without closing would stop the new
                     // IndexWriter from opening. It is deleted only when an index already exists; a
                     // new index has no lock to clear.
-                    if (IndexReader.IndexExists(_IndexDirectory))
+                    if (DirectoryReader.IndexExists(_IndexDirectory))
                     {
                         string lockFilePath = Path.Combine(_IndexDirectory.Directory.FullName, "write.lock");
                         if (File.Exists(lockFilePath))
@@ -1220,12 +1224,11 @@ namespace PAClientShared
                     }
 
                     // create the writer with the index directory, the analyzer object, and true to create the index (if it doesn't exist)
-                    _Writer = new IndexWriter(_IndexDirectory, analyzer, bCreateIndex, IndexWriter.MaxFieldLength.LIMITED);
-                    // set the compound file to true
-                    _Writer.UseCompoundFile = true;
-                    // This replaces the LIMITED default, so up to 1,000,000 terms per field are
+                    // The token limit replaces the LIMITED default, so up to 1,000,000 terms per field are
                     // indexed.
-                    _Writer.SetMaxFieldLength(1000000);
+                    _Writer = new IndexWriter(_IndexDirectory, new IndexWriterConfig(LuceneVersion.LUCENE_48, new LimitTokenCountAnalyzer(analyzer, 1000000)) { OpenMode = bCreateIndex ? OpenMode.CREATE : OpenMode.APPEND });
+                    // set the compound file to true
+                    _Writer.Config.UseCompoundFile = true;
 
                     log.DebugFormat("{0} created New IndexWriter, setting IsReady True", new StackFrame().GetMethod().Name);
 
@@ -1404,7 +1407,7 @@ namespace PAClientShared
                 if (_Writer != null)
                 {
                     string defaultField = "contents"; // This comes in play when you don't specify which field a search query applies to
-                    QueryParser parser = new QueryParser(Lucene.Net.Util.Version.LUCENE_30, defaultField, analyzer);
+                    QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, defaultField, analyzer);
                     parser.AllowLeadingWildcard = true;
 
                     string queryText = string.Format("+({0}:\"{1}\")", "uuid", uuid);
@@ -1413,16 +1416,16 @@ namespace PAClientShared
                     Query query = parser.Parse(queryText);
 
                     // Get all the docs a query matches as we want to delete all references to a target parameter
-                    using (IndexReader reader = IndexReader.Open(_IndexDirectory, false))
-                    using (IndexSearcher searcher = new IndexSearcher(reader)) // the uuid is unique so this is a fast query.
+                    using (IndexReader reader = DirectoryReader.Open(_IndexDirectory))
                     {
+                        IndexSearcher searcher = new IndexSearcher(reader); // the uuid is unique so this is a fast query.
                         // Only the hit count and the log use this limit. DeleteDocuments later
                         // removes every match no matter how many there are.
                         int numHitsWeCanDealWithJustFine = 500;
                         TopScoreDocCollector collector = TopScoreDocCollector.Create(numHitsWeCanDealWithJustFine, true);
 
                         searcher.Search(query, collector);
-                        ScoreDoc[] hits = collector.TopDocs().ScoreDocs;
+                        ScoreDoc[] hits = collector.GetTopDocs().ScoreDocs;
 
                         if (hits.Length == 0 & logErrorIfNoCanFind == true)
                         {
@@ -1571,7 +1574,7 @@ namespace PAClientShared
             {
                 // Only an open writer is unlocked and disposed. Errors are logged as information,
                 // since the files are deleted next anyway.
-                if ((_Writer != null) && (_Writer.IsOpen(true))) // e.g. on failure to index anything, we never might have opened it in the first place
+                if ((_Writer != null) && (!_Writer.IsClosed)) // e.g. on failure to index anything, we never might have opened it in the first place
                 {
                     if (IndexWriter.IsLocked(_IndexDirectory))
                     {
@@ -1610,11 +1613,11 @@ namespace PAClientShared
                 // existing document stays.
                 if (val != null)
                 {
-                    NumericField numField = null;
+                    Int32Field numField = null;
                     Field field = null;
                     if (isNumeric == true)
                     {
-                        numField = new NumericField(fieldName, store, true).SetIntValue(intVal);
+                        numField = new Int32Field(fieldName, intVal, store);
                     }
                     else
                     {
@@ -1665,7 +1668,7 @@ namespace PAClientShared
             {
                 // Needed to change date since it was throwing casting to C# datetime errors...underlying UTC time format is not compatible, so need to convert it
                 // http://incubator.apache.org/lucene.net/docs/2.9.4g/class_lucene_1_1_net_1_1_documents_1_1_date_tools.html#30ea55f5a8f36b2e5406303b78320a6d
-                dateInfo = DateTools.DateToString((DateTime)dt, DateTools.Resolution.SECOND);
+                dateInfo = DateTools.DateToString(DateTime.SpecifyKind((DateTime)dt, DateTimeKind.Utc), DateResolution.SECOND); // stored as given, without a time-zone shift
             }
             return dateInfo;
         }

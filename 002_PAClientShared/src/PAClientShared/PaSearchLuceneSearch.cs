@@ -10,12 +10,11 @@ using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
 using Lucene.Net.Util;
 using MessagesPCL;
-using PAStorage;
 
 #endregion
 
@@ -60,7 +59,7 @@ namespace PAClientShared
             
             try
             {
-                using (var reader = IndexReader.Open(m_index._IndexDirectory, true))
+                using (var reader = DirectoryReader.Open(m_index._IndexDirectory))
                 {
                     var searcher = new IndexSearcher(reader);
 
@@ -68,9 +67,9 @@ namespace PAClientShared
 
 
                     string defaultField = "contents";
-                    var analyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30);
+                    var analyzer = m_index.analyzer; // the index's analyzer keeps the uuid whole as one term
 
-                    var parser = new QueryParser(Lucene.Net.Util.Version.LUCENE_30, defaultField, analyzer);
+                    var parser = new QueryParser(LuceneVersion.LUCENE_48, defaultField, analyzer);
                     parser.AllowLeadingWildcard = true;
 
                     // The uuid is placed inside quotes and is not escaped, so a uuid that contains
@@ -86,7 +85,7 @@ namespace PAClientShared
                     // warning; just hits[0] is ever read.
                     var collector = TopScoreDocCollector.Create(500, true);
                     searcher.Search(query, collector);
-                    var hits = collector.TopDocs().ScoreDocs;
+                    var hits = collector.GetTopDocs().ScoreDocs;
 
                     bool ifFoundMoreThanOne = false;
                     if (hits.Length >= 1)
@@ -134,7 +133,7 @@ namespace PAClientShared
 
                 var et = new ElapsedTimer(new StackFrame().GetMethod().Name);
 
-                if (!IndexReader.IndexExists(m_index._IndexDirectory))
+                if (!DirectoryReader.IndexExists(m_index._IndexDirectory))
                 {
                     log.WarnFormat("Index does not exist: {0}",m_index._IndexDirectory);
                     return null;
@@ -147,13 +146,13 @@ namespace PAClientShared
 
                     string defaultField = "contents";
 
-                    using (var reader = IndexReader.Open(m_index._IndexDirectory, true))
+                    using (var reader = DirectoryReader.Open(m_index._IndexDirectory))
                     {
                         var searcher = new IndexSearcher(reader);
 
                         // Uses the index's own analyzer, so query terms are split the same way the
                         // indexed text was.
-                        var parser = new QueryParser(Lucene.Net.Util.Version.LUCENE_30, defaultField, m_index.analyzer);
+                        var parser = new QueryParser(LuceneVersion.LUCENE_48, defaultField, m_index.analyzer);
 
                         parser.AllowLeadingWildcard = true;
 
@@ -199,11 +198,11 @@ namespace PAClientShared
                                 DateTools.StringToDate(doc.Get("createdateutc"));
                             entry.paqre_Context = doc.Get("contextpath");
                             entry.paqre_ObjectPath = doc.Get("objectpath");
-                            // A missing padoctype field makes GetFieldable return null, and
+                            // A missing padoctype field makes GetField return null, and
                             // reading it then throws. That ends the whole loop in the catch below.
                             entry.paqre_PaObjectType =
-                                (PaObjectType) ConvertSafe.ToInt32(doc.GetFieldable("padoctype")
-                                    .StringValue, 0);
+                                (PaObjectType) ConvertSafe.ToInt32(doc.GetField("padoctype")
+                                    .GetStringValue(), 0);
 
                             if (entry.paqre_PaObjectType == PaObjectType.EmbeddedFileRev && appInfo != null)
                             {

@@ -31,8 +31,8 @@ namespace PAClientShared
         /// <summary>
         /// New rows default to the generic subtype.
         /// </summary>
-        public int MsgSubType { get; set; } = (int)MsgSubTypes.GenericMsg;
-        public MessageTypes MsgTypePreTransform { get; set; } = MessageTypes.IGNORE;
+        public int MsgSubType { get; set; } = (int)MessageSubTypes.NoSubType;
+        public MessageTypes MsgTypePreTransform { get; set; } = MessageTypes.SameSourceType;
 
         [Collation("NOCASE")]
         public string TopicID { get; set; }
@@ -142,7 +142,7 @@ namespace PAClientShared
 
         /// <summary>
         /// Topic and profile come from the caller rather than the message; MsgTypePreTransform
-        /// keeps its IGNORE default.
+        /// keeps its SameSourceType default.
         /// </summary>
         internal static PaSqlMsgWithUserID FromSavedMessage(SavedMessage s, string topicId, string deviceProfileId)
         {

@@ -13,7 +13,7 @@ namespace PAClientShared
         public string ScopeID { get; set; } = string.Empty;
 
         [Collation("NOCASE")]
-        public int ScopeMessageSubType { get; set; } = (int)MsgSubTypes.GenericMsg;
+        public int ScopeMessageSubType { get; set; } = (int)MessageSubTypes.NoSubType;
 
         /// <summary>
         /// MinValue means nothing has been read yet, so every message counts as unread.

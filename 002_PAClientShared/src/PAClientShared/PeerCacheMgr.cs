@@ -6,7 +6,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using MessagesPCL;
-using MessagesPCL.SyncRelated;
+using static MessagesPCL.SyncRelated;
 using Newtonsoft.Json;
 
 namespace PAClientShared
@@ -89,7 +89,7 @@ namespace PAClientShared
 
 		public DevicePlatform GetDevicePlatform (string mpfID, string deviceID)
 		{
-			DevicePlatform res = DevicePlatform.Unknown;
+			DevicePlatform res = DevicePlatform.PLATFORM_UNSPECIFIED;
 			try
 			{
 				using (new PaMutex(m_InstanceMutexName, PaConstants.Threading.MUTEX_MEDIUM_WAIT, true))
@@ -437,9 +437,9 @@ namespace PAClientShared
 							refreshOnlineStatuses = true;
 						}
 					}
-					// Live status only triggers a cloud refresh in RealTime sync priority.
+					// Live status only triggers a cloud refresh in Foreground sync priority.
 					// Otherwise the new times wait for the next UpdatePeerStatus.
-					if (refreshOnlineStatuses &&  Host.m_syncPriority == SyncPriority.RealTime)
+					if (refreshOnlineStatuses &&  Host.m_syncPriority == SyncPriority.Foreground)
 					{
 						UpdatePeerStatus();  // note: this gets instance mutex. so not called from within the mutext lock above
 					}

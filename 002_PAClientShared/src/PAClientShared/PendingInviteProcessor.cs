@@ -6,7 +6,7 @@ using System.Reflection;
 
 using MessagesPCL;
 
-using G;
+using static PAClientShared.G;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -63,15 +63,15 @@ namespace PAClientShared
         /// </summary>
         /// <param name="job"></param>
         /// <returns>
-        ///     RAVStatusType.NotFound - the authentication request was not found
-        ///     RAVStatusType.Ok       - We authenticated to receive the key             
-        ///     RAVStatusType.Error    - We FAILED authentication. detailsText holds the specific error
+        ///     RAVStatusType.PENDING - the authentication request is not answered yet
+        ///     RAVStatusType.SUCCESS - We authenticated to receive the key             
+        ///     RAVStatusType.FAILED  - We FAILED authentication. detailsText holds the specific error
         /// </returns>
         public MessagesPCL.RAVStatusType CheckJob( InviteRequestJob job, out string detailsText)
         {
-            // Starts as NotFound. Every path that does not set Ok or Error returns this value, and
+            // Starts as PENDING. Every path that does not set SUCCESS or FAILED returns this value, and
             // the job stays queued.
-            RAVStatusType retVal = RAVStatusType.NotFound;
+            RAVStatusType retVal = RAVStatusType.PENDING;
             detailsText = string.Empty;
 
             try
@@ -88,17 +88,17 @@ namespace PAClientShared
 
                     // The request is not answered yet. Returning here leaves detailsText empty and
                     // keeps the job for a later pass.
-                    if (rs.Result == RAVStatusType.NotFound)
+                    if (rs.Result == RAVStatusType.PENDING)
                     {
-                        return RAVStatusType.NotFound;
+                        return RAVStatusType.PENDING;
                     }
 
-                    // A rejected request returns Error with the server's text. The job is not
+                    // A rejected request returns FAILED with the server's text. The job is not
                     // removed here, so it will be checked again on the next pass.
-                    if (rs.Result == RAVStatusType.Error)
+                    if (rs.Result == RAVStatusType.FAILED)
                     {
                         log.WarnFormat("{0} had a failure checking ravID {1} --> {2}", new StackFrame().GetMethod().Name, job.RequestAuthVerificationID, rs.Details);
-                        retVal = RAVStatusType.Error;
+                        retVal = RAVStatusType.FAILED;
                         detailsText = rs.Details;
                     }
                     else
@@ -128,7 +128,7 @@ namespace PAClientShared
                             {
                                 detailsText = string.Format("Unable to get invite details.  Invite:" + job.InviteID);
                                 log.Error( detailsText );
-                                return RAVStatusType.Error;
+                                return RAVStatusType.FAILED;
                             }
                             // The invite itself travels as a JSON string inside StringData1, so it
                             // is deserialized a second time.
@@ -156,19 +156,19 @@ namespace PAClientShared
                                 byte[] key = EncryptionCore.Decrypt2kToBytes(FendaDorConfig.PrivateKey, gckEncrypted );
                                 // ProtectDataType must name a type with a public parameterless
                                 // constructor implementing IProtectData. Otherwise this throws,
-                                // and the catch below returns Error.
+                                // and the catch below returns FAILED.
                                 IProtectData protectData = (IProtectData)Activator.CreateInstance(ClientShared.Instance.ProtectDataType);
                                 var cipherCK = protectData.Protect(key);
 
                                 // Circle IDs are compared case-insensitively. A repeat join still
-                                // reports Ok and still falls through to remove the job and delete
+                                // reports SUCCESS and still falls through to remove the job and delete
                                 // the invite.
                                 ClientCircleConfig cc = FendaDorConfig.Settings.ClientCircleInfo_z4.Where(qry => qry.CircleID.ToLower() == circleID.ToLower()).FirstOrDefault();
                                 if (cc != null)
                                 {
                                     string msg = "You have already joined the circle.";
                                     log.WarnFormat("{0} {1}", msg, circleID);
-                                    retVal = RAVStatusType.Ok;
+                                    retVal = RAVStatusType.SUCCESS;
                                     detailsText = msg;
                                 }
                                 else
@@ -194,7 +194,7 @@ namespace PAClientShared
                                     ClientShared.Instance.LoadCirclesFromConfiguration(true);
 
                                     log.InfoFormat("{0} added circle to config: {1}", new StackFrame().GetMethod().Name, circleID);
-                                    retVal = RAVStatusType.Ok;
+                                    retVal = RAVStatusType.SUCCESS;
                                     string ckStorageFolder = FendaDorConfig.FendaDorFolder(circleID);
 
                                     // circle.aes must exist before the next step, which decrypts
@@ -215,7 +215,7 @@ namespace PAClientShared
                                 // remove job from list
                                 FendaDorConfig.Settings.InviteRequestJobs.RemoveAll( qry=> qry.InviteID == job.InviteID);
                                 // The job is removed and saved locally before the server invite is
-                                // deleted. If DeleteInvite throws, the catch reports Error even
+                                // deleted. If DeleteInvite throws, the catch reports FAILED even
                                 // though the circle was already joined and the job is gone.
                                 FendaDorConfig.Settings.Save();
 
@@ -224,33 +224,33 @@ namespace PAClientShared
                             }
                             else
                             {
-                                // An empty encrypted key ends as Error with the job still queued.
+                                // An empty encrypted key ends as FAILED with the job still queued.
                                 // No local state has changed at this point.
                                 log.ErrorFormat( "{0} failed to GetCircleKey, it was blank for job.InviteID {1}", new StackFrame().GetMethod().Name, job.InviteID );
-                                retVal = RAVStatusType.Error;
+                                retVal = RAVStatusType.FAILED;
                                 detailsText = string.Format("Could not get circle details for this inviteID: {0}", job.InviteID );
                             }
                         }
                         else
                         {
-                            retVal = RAVStatusType.Error;
+                            retVal = RAVStatusType.FAILED;
                             detailsText = resultGetCircleKeyID.MessageText;
                         }
                     }
                 } else {
-                    // Failure of the first status call is reported as Error with a fixed message.
+                    // Failure of the first status call is reported as FAILED with a fixed message.
                     // The server text only goes to the log.
                     log.ErrorFormat( "{0} failed to GetRAVStatus for job.InviteID {1}   {2}", new StackFrame().GetMethod().Name, job.InviteID, result.MessageText );
-                    retVal = RAVStatusType.Error;  // server down?   We have a good token, so should be able to reach server.
+                    retVal = RAVStatusType.FAILED;  // server down?   We have a good token, so should be able to reach server.
                     detailsText = "Could not get authentication status";
                 }
             }
             catch (Exception ex)
             {
-                // Any exception, including a null reply or a failed cast, becomes Error with the
+                // Any exception, including a null reply or a failed cast, becomes FAILED with the
                 // exception message, and the job is left queued.
                 EH.StdLogException( log, ex, new object[] {ReflectionHelper.PrintNameVal(()=>job.InviteID, false)});
-                retVal = RAVStatusType.Error;
+                retVal = RAVStatusType.FAILED;
                 detailsText = string.Format("There was a problem checking authentication: {0}", ex.Message );
             }
 

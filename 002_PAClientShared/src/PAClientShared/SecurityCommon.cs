@@ -139,7 +139,7 @@ namespace PAClientShared
                 {
                     // Root settings are stored under the host ID in the collection with an empty
                     // channel key.
-                    if (contextType == PaObjectType.Root)
+                    if (contextType == PaObjectType.ContextCircle)
                     {
                         var sharedCollection = host.SoMgr.GetSecuritySettingsCopy(hostId, String.Empty);
                         if (sharedCollection != null)
@@ -151,7 +151,7 @@ namespace PAClientShared
                             result = SecuritySettingsForContext.GetDefaultACL(String.Empty);
                         }
                     }
-                    else if (contextType == PaObjectType.Channel || contextType == PaObjectType.SharedDocumentsContainer)
+                    else if (contextType == PaObjectType.ContextChannel || contextType == PaObjectType.SharedDocumentsContainer)
                     {
                         //Channel and SharedDocumentsContainer can be stored in the same dictionary
                         var sharedCollection = host.SoMgr.GetSecuritySettingsCopy(hostId, channelId);
@@ -159,7 +159,7 @@ namespace PAClientShared
                         {
                             // With no collection for the channel, the lookup falls back to the
                             // root and passes the recursion flag on.
-                            result = GetACLForContextOrMaybeAncestor(hostId, String.Empty, PaObjectType.Root, hostId, recurseIfNotFound);
+                            result = GetACLForContextOrMaybeAncestor(hostId, String.Empty, PaObjectType.ContextCircle, hostId, recurseIfNotFound);
                         }
                         else
                         {
@@ -171,7 +171,7 @@ namespace PAClientShared
                                 // An empty context ID is retried as the channel's own context with
                                 // an empty ID, which finds nothing and so resolves to the root.
                                 if (recurseIfNotFound)
-                                    result = GetACLForContextOrMaybeAncestor(hostId, channelId, PaObjectType.Channel, String.Empty);
+                                    result = GetACLForContextOrMaybeAncestor(hostId, channelId, PaObjectType.ContextChannel, String.Empty);
                             }
                             else
                             {
@@ -188,11 +188,11 @@ namespace PAClientShared
                                     // channel.
                                     if (contextID.EqualsInsensitive(channelId))
                                     {
-                                        result = GetACLForContextOrMaybeAncestor(hostId, String.Empty, PaObjectType.Root, hostId);
+                                        result = GetACLForContextOrMaybeAncestor(hostId, String.Empty, PaObjectType.ContextCircle, hostId);
                                     }
                                     else
                                     {
-                                        result = GetACLForContextOrMaybeAncestor(hostId, channelId, PaObjectType.Channel, channelId);
+                                        result = GetACLForContextOrMaybeAncestor(hostId, channelId, PaObjectType.ContextChannel, channelId);
                                     }
                                 }
                             }

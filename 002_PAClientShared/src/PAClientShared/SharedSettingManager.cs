@@ -216,7 +216,7 @@ namespace PAClientShared
                     }
                     else
                     {
-                        if (platform == DevicePlatform.Unknown && displayName == null)
+                        if (platform == DevicePlatform.PLATFORM_UNSPECIFIED && displayName == null)
                         {
                             log.WarnFormat("{0} there is nothing to update!!", MethodBase.GetCurrentMethod().Name);
                             cloudPrefs.ReleaseLock();
@@ -224,7 +224,7 @@ namespace PAClientShared
                         else
                         {
                             if (displayName != null) device.DeviceName = displayName;
-                            if (platform != DevicePlatform.Unknown) device.Platform = platform;
+                            if (platform != DevicePlatform.PLATFORM_UNSPECIFIED) device.Platform = platform;
                             if (cloudPrefs.UploadSharedCloudFile(cloudMPF))
                                 ret = true;
                         }
@@ -373,7 +373,7 @@ namespace PAClientShared
                             // get no notifications.
                             nsp.DeviceIDs = memberMPF.MasterProfileDeviceProfiles.Where(
                                     qry => qry.DeviceJoinStatus == MemberJoinStatus.Member_Joined
-                                    && (qry.Platform == DevicePlatform.Android || qry.Platform == DevicePlatform.Pa7Win)
+                                    && (qry.Platform == DevicePlatform.PLATFORM_ANDROID || qry.Platform == DevicePlatform.PLATFORM_PA7WIN)
                                 ).
                                 Select(qry => qry.DeviceProfileID).ToList();
                             var rulesDict = memberMPF.NotificationSettings;
@@ -895,19 +895,19 @@ namespace PAClientShared
                 {
                     GenericMemberManage txnData = null;
                     // quick test if what we're doing would have removed us, so we don't need to wait for other messages to be saved to log
-                    if (msg.MsgType == (int)MessageTypes.MT_CircleMemberManage || msg.MsgType == (int)MessageTypes.MT_MasterProfileManage)
+                    if (msg.MsgType == (int)MessageTypes.CircleMembersManage || msg.MsgType == (int)MessageTypes.MasterProfileDeviceManage)
                     {
                         txnData = JsonConvert.DeserializeObject<GenericMemberManage>(msg.AdditionalDataJson);
                         if (txnData.NewStatus == MemberJoinStatus.Member_Removed)
                         {
-                            if (msg.MsgType == (int)MessageTypes.MT_CircleMemberManage)
+                            if (msg.MsgType == (int)MessageTypes.CircleMembersManage)
                             {
                                 // The true argument is what turns on case-insensitive matching
                                 // here.
                                 if (txnData.MemberIds.Contains(Host.PeerCache.GetMasterProfileCurrentUser().MasterProfileID, true))
                                     bRemovedMe = true;
                             }
-                            else if (msg.MsgType == (int)MessageTypes.MT_MasterProfileManage)
+                            else if (msg.MsgType == (int)MessageTypes.MasterProfileDeviceManage)
                             {
                                 if (txnData.MemberIds.Contains(FendaDorConfig.DeviceProfileID, true))
                                     bRemovedMe = true;
@@ -938,7 +938,7 @@ namespace PAClientShared
             {
                 if (msg.IsRealTimeMessage)
                 {
-                    if (msg.MsgType == (int)MessageTypes.MT_CircleMemberManage || msg.MsgType == (int)MessageTypes.MT_MasterProfileManage)
+                    if (msg.MsgType == (int)MessageTypes.CircleMembersManage || msg.MsgType == (int)MessageTypes.MasterProfileDeviceManage)
                     {
                         log.InfoFormat("{0} noticed a circle/MPF member manage RTM. Syncing to get updates.", MethodBase.GetCurrentMethod().Name);
                         Host.DoFileSyncSoon();

@@ -1,11 +1,5 @@
 using System;
 using System.Reflection;
-using Android.App;
-using Android.Content;
-using Android.OS;
-using Android.Runtime;
-using Android.Views;
-using Android.Widget;
 using MessagesPCL;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;

@@ -1081,6 +1081,28 @@ namespace PAClientShared
             return s.IndexOf(lookFor, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        public static bool NotContainsInsensitive(this string s, string lookFor)
+        {
+            return !s.ContainsInsensitive(lookFor);
+        }
+
+        /// <summary>
+        /// The loaded host for this circle ID, or null when none is loaded.
+        /// </summary>
+        public static FendaDorHost GetFendadorHostByID(this string circleID)
+        {
+            return ClientShared.Instance.GetFendadorHostByID(circleID);
+        }
+
+        /// <summary>
+        /// Extension form of StringEnum.GetEnumStringEnumType: case-insensitive parse, default(T)
+        /// when the text names no member.
+        /// </summary>
+        public static T GetEnumStringEnumType<T>(this string s) where T : struct
+        {
+            return StringEnum.GetEnumStringEnumType<T>(s);
+        }
+
         /// <summary>
         /// ContainsInsensitiveTrim
         /// </summary>
@@ -1501,7 +1523,7 @@ namespace PAClientShared
             return str;
         }
 
-        public static IEnumerable<string> ToChunks(this string str, int chunkSize, bool remainingInFront)
+        public static IEnumerable<string> ToChunks(this string str, int chunkSize, bool remainingInFront = false)
         {
             int count = (int)Math.Ceiling((double)str.Length / (double)chunkSize);
             Func<int, int> start = (index) => remainingInFront

@@ -1,7 +1,5 @@
 using MessagesPCL;
 
-using PACX.CXLogger;
-using PACX.InternalAPI.CXLoggerManagement;
 
 namespace PAClientShared
 {

@@ -1,6 +1,5 @@
 using MessagesPCL;
 using Newtonsoft.Json;
-using PaLogger;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,6 +1,5 @@
 using MessagesPCL;
 using Newtonsoft.Json;
-using PaLogger;
 using System.Collections.Generic;
 
 namespace PAClientShared

@@ -1,10 +1,5 @@
 using MessagesPCL;
 using Newtonsoft.Json;
-using PACCL.Common.Extensions;
-using PCLAppConfig;
-using PCLExceptionHandling;
-using PCLUtils;
-using SQLite_PCL;
 using System;
 
 namespace PAClientShared
@@ -41,27 +36,27 @@ namespace PAClientShared
 				bool userMsgSpecialType = false;
 				string transformedText = string.Empty;
 
-				if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.WS_FileAdd)
+				if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.FileAdd)
 				{
 					transformedText = $"'{userName}' added a file: '{GetFileNameFromAddtlData(msg)}'.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.WS_FileDelete)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.FileDelete)
 				{
 					transformedText = $"'{userName}' deleted a file: '{GetFileNameFromAddtlData(msg)}'.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.WS_FileNewRevision)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.FileNewRevision)
 				{
 					transformedText = $"'{userName}' added a new revision of file: '{GetFileNameFromAddtlData(msg)}'.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.Issue_SetAsOpen)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.IssueOpened)
 				{
 					transformedText = $"'{userName}' marked this as an open issue.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.Issue_SetAsResolved)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.IssueResolved)
 				{
 					transformedText = $"'{userName}' marked this issue as resolved.";
 					userMsgSpecialType = true;
@@ -77,7 +72,7 @@ namespace PAClientShared
 					// The original type is recorded before MsgType is overwritten, so later code
 					// can still tell what the markup line came from.
 					retMsg.MsgTypePreTransform = (MessagesPCL.MessageTypes)msg.MsgType;
-					retMsg.MsgType = (int)MessagesPCL.MessageTypes.MarkupTextMessage;
+					retMsg.MsgType = (int)MessagesPCL.MessageTypes.MarkupText;
 					msg = retMsg;
 				}
 			}
@@ -98,27 +93,27 @@ namespace PAClientShared
 				bool userMsgSpecialType = false;
 				string transformedText = string.Empty;
 
-				if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.WS_FileAdd)
+				if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.FileAdd)
 				{
 					transformedText = $"'{userName}' added a file: '{GetFileNameFromAddtlData(msg)}'.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.WS_FileDelete)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.FileDelete)
 				{
 					transformedText = $"'{userName}' deleted a file: '{GetFileNameFromAddtlData(msg)}'.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.WS_FileNewRevision)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.FileNewRevision)
 				{
 					transformedText = $"'{userName}' added a new revision of file: '{GetFileNameFromAddtlData(msg)}'.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.Issue_SetAsOpen)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.IssueOpened)
 				{
 					transformedText = $"'{userName}' marked this as an open issue.";
 					userMsgSpecialType = true;
 				}
-				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.Issue_SetAsResolved)
+				else if ((int)msg.MsgType == (int)MessagesPCL.MessageTypes.IssueResolved)
 				{
 					transformedText = $"'{userName}' marked this issue as resolved.";
 					userMsgSpecialType = true;
@@ -130,7 +125,7 @@ namespace PAClientShared
 
 					retMsg.MarkupText = transformedText;
 					retMsg.MsgTypePreTransform = (MessagesPCL.MessageTypes)msg.MsgType;
-					retMsg.MsgType = (int)MessagesPCL.MessageTypes.MarkupTextMessage;
+					retMsg.MsgType = (int)MessagesPCL.MessageTypes.MarkupText;
 					msg = retMsg;
 				}
 			}
@@ -192,9 +187,9 @@ namespace PAClientShared
 			try
 			{
 				bool send = true;
-				// Only chat and markup messages are dropped when blank; other types are sent even
+				// Only markup (chat) messages are dropped when blank; other types are sent even
 				// with empty text. A null markup throws here and is logged, returning null.
-				if (msgType == MessagesPCL.MessageTypes.WS_ChatMessage || msgType == MessagesPCL.MessageTypes.MarkupTextMessage)
+				if (msgType == MessagesPCL.MessageTypes.MarkupText)
 				{
 					send = markup.Trim().NotNullEmpty();
 				}
@@ -216,12 +211,12 @@ namespace PAClientShared
 
 		public static MessageSubTypes GetMsgSubType(ChatHostType hostType)
 		{
-			// Hosts other than Topic, WorkSpace and Whiteboard get Normal.
-			MessageSubTypes retType = MessageSubTypes.Normal;
+			// Hosts other than channel messaging, WorkSpace and Whiteboard get NoSubType.
+			MessageSubTypes retType = MessageSubTypes.NoSubType;
 
-			if (hostType == ChatHostType.Topic)
+			if (hostType == ChatHostType.ChatHostTypeChannelMessaging)
 			{
-				retType = MessageSubTypes.TopicLinear;
+				retType = MessageSubTypes.ChannelMessaging;
 			}
 			else if (hostType == ChatHostType.WorkSpace)
 			{
@@ -249,7 +244,7 @@ namespace PAClientShared
 			}
 			catch (Exception ex)
 			{
-				EH.StdLogException(log, ex, PCLUtils.ReflectionHelper.PrintNameVal(() => msg));
+				EH.StdLogException(log, ex, ReflectionHelper.PrintNameVal(() => msg));
 			}
 
 			return retBool;
@@ -279,7 +274,7 @@ namespace PAClientShared
 			}
 			catch (Exception ex)
 			{
-				EH.StdLogException(log, ex, PCLUtils.ReflectionHelper.PrintNameVal(() => deviceProfileID));
+				EH.StdLogException(log, ex, ReflectionHelper.PrintNameVal(() => deviceProfileID));
 				imgBytes = ClientShared.Instance.ImageRelated.GetDefaultAvatarBytes();
 			}
 
@@ -316,7 +311,7 @@ namespace PAClientShared
 			if (imgBytes == null || imgBytes.Length == 0)
 			{
 				string mpfMasterProfileID = mpf?.MasterProfileID;
-				EH.StdLog("Should never return null or empty byte[]", log, 70000, null, true, null, PCLUtils.ReflectionHelper.PrintNameVal(() => mpfMasterProfileID));
+				EH.StdLog("Should never return null or empty byte[]", log, 70000, null, true, null, ReflectionHelper.PrintNameVal(() => mpfMasterProfileID));
 			}
 
 			return imgBytes;
@@ -340,7 +335,7 @@ namespace PAClientShared
 			}
 			catch (Exception ex)
 			{
-				EH.StdLogException(log, ex, PCLUtils.ReflectionHelper.PrintNameVal(() => masterProfileID));
+				EH.StdLogException(log, ex, ReflectionHelper.PrintNameVal(() => masterProfileID));
 			}
 
 			return retBool;
@@ -353,7 +348,7 @@ namespace PAClientShared
 			{
 				// Only issue messages sent by the current user qualify, judged by the type before
 				// transform rather than the displayed type.
-				if (UserInterfaceShared.IsMyMasterProfileId(host, msg.MasterProfileID) && msg.MsgTypePreTransform == (int)MessagesPCL.MessageTypes.Local_Issue)
+				if (UserInterfaceShared.IsMyMasterProfileId(host, msg.MasterProfileID) && msg.MsgTypePreTransform == (int)MessagesPCL.MessageTypes.IssueOpened)
 				{
 					// Window is strictly under 60 minutes from MessageDateTime measured against
 					// UtcNow, so that field must hold UTC; at exactly 60 minutes it is refused.
