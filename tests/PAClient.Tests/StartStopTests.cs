@@ -1,0 +1,38 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace PAClient.Tests
+{
+    [Collection("hosts")]
+    public class StartStopTests
+    {
+        readonly HostsFixture hosts;
+        public StartStopTests(HostsFixture hosts) { this.hosts = hosts; }
+
+        [Fact]
+        public void J1_KeysAndDeviceIdAreMadeOnceAndShutdownReportsEachStep()
+        {
+            using (var dev = new Device(hosts))
+            {
+                string first = dev.Do("status");
+                string pub = File.ReadAllText(Path.Combine(dev.FendadorFolder, "User.pub"));
+                Assert.Contains("<RSAKeyValue>", pub);
+                Assert.DoesNotContain("<RSAKeyValue>", File.ReadAllText(Path.Combine(dev.FendadorFolder, "User.pvk")));
+                Assert.True(Directory.Exists(Path.Combine(dev.FendadorFolder, "PaIndex")));
+
+                dev.Send("sleep");
+                dev.WaitFor("^sleeping");
+                dev.Send("wakeup");
+                dev.WaitFor("^awake");
+                dev.Send("quit");
+                foreach (var step in new[] { "Stopping notifications", "Stopping invite processor", "Stopping networking", "Cleaning up resources", "Complete" })
+                    dev.WaitFor("^shutdown: " + step);
+
+                dev.Start();
+                Assert.Equal(Regex.Match(first, "DeviceProfileID\":\"([^\"]+)").Value, Regex.Match(dev.Do("status"), "DeviceProfileID\":\"([^\"]+)").Value);
+                Assert.Equal(pub, File.ReadAllText(Path.Combine(dev.FendadorFolder, "User.pub")));
+            }
+        }
+    }
+}
