@@ -123,8 +123,8 @@ namespace PAClient
 
             // J1 start and stop
             Add("status", "", a => Print("status", new { FendaDorConfig.DeviceProfileID, Circles = ClientShared.Instance.FendaDors.Values.Select(h => new { h.AppID, Name = h.GetCircleName(), h.Online }) }));
-            Add("sleep", "", a => { Platform.State = ApplicationState.Sleeping; ClientShared.Instance.Sleep(); Console.WriteLine("sleeping"); });
-            Add("wakeup", "", a => { Platform.State = ApplicationState.Awake; ClientShared.Instance.Wakeup(); Console.WriteLine("awake"); });
+            Add("sleep", "", a => { Platform.State = ApplicationState.Sleeping; ClientShared.Instance.Sleep(); Print("sleep", Platform.State); });
+            Add("wakeup", "", a => { Platform.State = ApplicationState.Awake; ClientShared.Instance.Wakeup(); Print("wakeup", Platform.State); });
             Add("quit", "", a => ClientShared.Instance.Shutdown(s => Console.WriteLine("shutdown: {0}", s)));
 
             // J2 customer code
@@ -140,7 +140,7 @@ namespace PAClient
                 Print("create", new { r, CircleID = host?.AppID });
             });
             Add("circles", "", a => Print("circles", ClientShared.Instance.FendaDors.Values.Select(h => new { h.AppID, Name = h.GetCircleName(), h.Settings?.Description })));
-            Add("updatecircle", "<circle> <name> <description...>", a => { Host(a[0]).UpdateCircle(a[0], a[1], Rest(a, 2)); Console.WriteLine("updated"); });
+            Add("updatecircle", "<circle> <name> <description...>", a => { Host(a[0]).UpdateCircle(a[0], a[1], Rest(a, 2)); Print("updatecircle", Host(a[0]).GetSettings()); });
             Add("getschema", "<circle>", a => Print("getschema", Host(a[0]).GetCustomSchema()));
             Add("setschema", "<circle> <schema json...>", a => Print("setschema", Host(a[0]).SetCustomSchema(Rest(a, 1))));
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace PAClient.Tests
@@ -20,6 +21,8 @@ namespace PAClient.Tests
         public readonly string ServiceBus = Environment.GetEnvironmentVariable("PACLIENT_SERVICE_BUS");
         public readonly string HostsData = Environment.GetEnvironmentVariable("PACLIENT_HOSTS_DATA");
         readonly bool startedHere;
+        readonly List<Device> devices = new List<Device>();
+        CircleOfTwo sharedCircle;
 
         public HostsFixture()
         {
@@ -47,11 +50,72 @@ namespace PAClient.Tests
             return dir;
         }
 
+        /// <summary>A device that is shut down when the tests end.</summary>
+        public Device NewDevice()
+        {
+            var d = new Device(this);
+            lock (devices)
+                devices.Add(d);
+            return d;
+        }
+
+        /// <summary>Asks the service for a customer code through the device's mailbox, as J2 does.</summary>
+        public JToken CustomerCode(Device d)
+        {
+            d.Do("requestcode Tester tester@example.com Testers none");
+            return Device.Json(d.Poll("codes", "String2")).First;
+        }
+
+        /// <summary>A new circle owned by the device; returns its id.</summary>
+        public string CreateCircle(Device d, string name)
+        {
+            JToken code = CustomerCode(d);
+            JToken created = Device.Json(d.Do($"create {code["String1"]} {code["String2"]} {name} made by a test"));
+            Assert.True((bool)created["r"]["Result"], created.ToString());
+            return (string)created["CircleID"];
+        }
+
+        /// <summary>The owner invites the joiner, who joins with the invite code; waits until both hold the circle.</summary>
+        public void Join(Device owner, Device joiner, string circleId)
+        {
+            JToken invite = Device.Json(owner.Do($"invite {circleId} joiner{Guid.NewGuid():N}@example.com Joiner"))["ObjectData2"];
+            Assert.True((bool)Device.Json(joiner.Do($"join {invite["InviteID"]} {invite["AuthCode"]}"))["Result"]);
+            joiner.Poll("status", circleId, 180);
+        }
+
+        /// <summary>One circle of two devices for the jobs that don't change its membership.</summary>
+        public CircleOfTwo SharedCircle
+        {
+            get
+            {
+                lock (devices)
+                {
+                    if (sharedCircle == null)
+                    {
+                        var c = new CircleOfTwo { A = NewDevice(), B = NewDevice() };
+                        c.CircleId = CreateCircle(c.A, "Shared");
+                        Join(c.A, c.B, c.CircleId);
+                        c.GeneralTopicId = (string)Device.Json(c.A.Do("topics " + c.CircleId)).First["TopicForJSInfo"]["TopicID"];
+                        sharedCircle = c;
+                    }
+                    return sharedCircle;
+                }
+            }
+        }
+
         public void Dispose()
         {
+            foreach (var d in devices)
+                d.Dispose();
             if (startedHere)
                 Run("stop");
         }
+    }
+
+    public class CircleOfTwo
+    {
+        public Device A, B;
+        public string CircleId, GeneralTopicId;
     }
 
     [CollectionDefinition("hosts")]
@@ -100,6 +164,12 @@ namespace PAClient.Tests
         {
             Send(command);
             return WaitFor("^" + Regex.Escape(answer ?? command.Split(' ')[0]) + ": ", seconds);
+        }
+
+        /// <summary>The JSON a command printed after its name.</summary>
+        public static JToken Json(string line)
+        {
+            return JToken.Parse(line.Substring(line.IndexOf(": ") + 2));
         }
 
         public void Send(string command)

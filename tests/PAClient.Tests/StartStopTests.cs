@@ -21,10 +21,8 @@ namespace PAClient.Tests
                 Assert.DoesNotContain("<RSAKeyValue>", File.ReadAllText(Path.Combine(dev.FendadorFolder, "User.pvk")));
                 Assert.True(Directory.Exists(Path.Combine(dev.FendadorFolder, "PaIndex")));
 
-                dev.Send("sleep");
-                dev.WaitFor("^sleeping");
-                dev.Send("wakeup");
-                dev.WaitFor("^awake");
+                dev.Do("sleep");
+                dev.Do("wakeup");
                 dev.Send("quit");
                 foreach (var step in new[] { "Stopping notifications", "Stopping invite processor", "Stopping networking", "Cleaning up resources", "Complete" })
                     dev.WaitFor("^shutdown: " + step);
