@@ -46,6 +46,8 @@ namespace PAClient
 
         public string GetFilePathForThumbnail(byte[] imageBytes, bool thumbnail)
         {
+            if (imageBytes == null || imageBytes.Length == 0)
+                return string.Empty;
             string path = Path.Combine(FendaDorConfig.BaseFolder, "images", Convert.ToHexString(MD5.HashData(imageBytes)) + (thumbnail ? ".thumb.png" : ".png"));
             Paths.EnsureFolderExists(Path.GetDirectoryName(path));
             if (!File.Exists(path))
@@ -123,6 +125,9 @@ namespace PAClient
     /// </summary>
     public class ConsoleLogger : BaseSimplePaLogger
     {
+        // names this device in UDP log lines
+        static ConsoleLogger() { DeviceInfoText = Environment.MachineName; }
+
         public ConsoleLogger(string name) { LoggerName = name; }
 
         public override IPALog GetLogger(string loggerName) { return new ConsoleLogger(loggerName); }

@@ -95,6 +95,14 @@ namespace PAClient
             return host.GetMergedTopicByID(id) ?? throw new ArgumentException("no topic " + id);
         }
 
+        /// <summary>The topic's messages as a chat view shows them (its first page), which edits and deletes act on.</summary>
+        static ClientSideMessageCache Shown(FendaDorHost host, string topic)
+        {
+            var cache = new ClientSideMessageCache(host);
+            cache.LoadPageOfMessages(topic, 1, 100, null, null, null, null, null);
+            return cache;
+        }
+
         /// <summary>Prints each host's events as they come.</summary>
         static void HookHosts()
         {
@@ -103,7 +111,10 @@ namespace PAClient
                 if (!Hooked.Add(kvp.Key))
                     continue;
                 FendaDorHost h = kvp.Value;
+                // the console is the app in front, so its circles sync at foreground priority
+                h.SetSyncPriority(SyncRelated.SyncPriority.Foreground);
                 h.OnNewMessage += (s, e) => Print("OnNewMessage " + h.AppID, e);
+                h.OnNewMessages += (s, e) => Print("OnNewMessages " + h.AppID, e);
                 h.OnMessagesChangedEvt += (s, e) => Print("OnMessagesChanged " + h.AppID, e);
                 h.FileUpdated += (s, e) => Print("FileUpdated " + h.AppID, e);
                 h.FileMapUpdated += (s, e) => Print("FileMapUpdated " + h.AppID, e);
@@ -160,11 +171,11 @@ namespace PAClient
             Add("members", "<circle>", a => Print("members", Host(a[0]).GetActiveCircleMembersMasterProfileIDs()));
             Add("removemember", "<circle> <masterProfileID>", a => Print("removemember", Host(a[0]).RemoveMember(a[1])));
             Add("revokedevice", "<circle> <deviceProfileID>", a => Print("revokedevice", Host(a[0]).RevokeDevice(a[1])));
-            Add("leave", "<circle>", a => { FendaDorHost.DeleteLocalCircleDataOnCircleLeave(a[0]); Console.WriteLine("left"); });
+            Add("leave", "<circle>", a => { Host(a[0]).Stop(); bool r = FendaDorConfig.RemoveCircle(a[0]); FendaDorHost.DeleteLocalCircleDataOnCircleLeave(a[0]); Print("leave", r); });
 
             // J8 topics
             Add("topics", "<circle>", a => Print("topics", Host(a[0]).GetChannelsList()));
-            Add("topiccreate", "<circle> <public true|false> <name> <description...>", a => Print("topiccreate", Host(a[0]).TopicCreate2(a[2], Rest(a, 3), FendaDorConfig.DeviceProfileID, bool.Parse(a[1]), 0, null)));
+            Add("topiccreate", "<circle> <public true|false> <name> <description...>", a => Print("topiccreate", Host(a[0]).TopicCreate2(a[2], Rest(a, 3), FendaDorConfig.DeviceProfileID, bool.Parse(a[1]), (int)TopicType.NormalTopic, null)));
             Add("topicupdate", "<circle> <topic> <name> <description...>", a => { Host(a[0]).TopicUpdate(a[1], a[2], Rest(a, 3)); Console.WriteLine("updated"); });
             Add("topicdelete", "<circle> <topic>", a => { var h = Host(a[0]); Print("topicdelete", h.DeleteTopic(Topic(h, a[1]))); });
             Add("topicjoin", "<circle> <topic...>", a => Print("topicjoin", Host(a[0]).JoinChannels(a.Skip(1).ToArray())));
@@ -174,25 +185,31 @@ namespace PAClient
 
             // J9, J10, J19 chat
             Add("send", "<circle> <topic> <text...>", a => Print("send", UserInterfaceShared.SendMarkupTextMessage(MessageTypes.MarkupText, UserInterfaceShared.GetMsgSubType(ChatHostType.ChatHostTypeChannelMessaging), Host(a[0]), Rest(a, 2), a[1], string.Empty, string.Empty, string.Empty)));
-            Add("edit", "<circle> <topic> <messageID> <text...>", a => { var h = Host(a[0]); Print("edit", new ClientSideMessageCache(h).SaveEditedMessage(h, a[1], ChatHostType.ChatHostTypeChannelMessaging, string.Empty, Rest(a, 3), a[2])); });
-            Add("delete", "<circle> <topic> <messageID>", a => { var h = Host(a[0]); Print("delete", new ClientSideMessageCache(h).MarkMessageDeleted(h, a[1], ChatHostType.ChatHostTypeChannelMessaging, string.Empty, a[2])); });
-            Add("page", "<circle> <topic> <pageIndex> <pageSize>", a => Print("page", new ClientSideMessageCache(Host(a[0])).LoadPageOfMessages(a[1], int.Parse(a[2]), int.Parse(a[3]), null, null, null, null, null)));
+            Add("edit", "<circle> <topic> <messageID> <text...>", a => { var h = Host(a[0]); Print("edit", Shown(h, a[1]).SaveEditedMessage(h, a[1], ChatHostType.ChatHostTypeChannelMessaging, string.Empty, Rest(a, 3), a[2])); });
+            Add("delete", "<circle> <topic> <messageID>", a => { var h = Host(a[0]); Print("delete", Shown(h, a[1]).MarkMessageDeleted(h, a[1], ChatHostType.ChatHostTypeChannelMessaging, string.Empty, a[2])); });
+            Add("page", "<circle> <topic> <pageIndex from 1> <pageSize>", a =>
+            {
+                var cache = new ClientSideMessageCache(Host(a[0]));
+                Print("page", new { Info = cache.LoadPageOfMessages(a[1], int.Parse(a[2]), int.Parse(a[3]), null, null, null, null, null), cache.CurrentMessages });
+            });
             Add("markread", "<circle> <topic>", a => { Host(a[0]).SetLastReadTime(a[1], G.TimeFix.UtcNow, MessageSubTypes.ChannelMessaging); Print("unread", Host(a[0]).GetUnreadCountForCircle()); });
             Add("unread", "<circle>", a => Print("unread", new { Total = Host(a[0]).GetUnreadCountForCircle(), Stats = Host(a[0]).GetUnreadStats() }));
 
             // J11 presence
-            Add("online", "<circle>", a => Print("online", Host(a[0]).PeerCache));
+            Add("online", "<circle>", a => Print("online", new { Me = Host(a[0]).GetMasterID(), Members = Host(a[0]).PeerCache.GetMasterProfiles().Select(m => new { m.MasterProfileID, m.MasterProfileDisplayName, m.Online }) }));
 
             // J12 - J14 files
             Add("share", "<circle> <topic> <file path>", a => Print("share", Host(a[0]).AddFileBase64(new FileMetadata { FileFullPath = a[2], FileNameOnly = Path.GetFileName(a[2]), FileNameWithoutExtension = Path.GetFileNameWithoutExtension(a[2]) }, File.ReadAllBytes(a[2]), a[1])));
-            Add("sync", "<circle>", a => { Host(a[0]).FileMapManager.SyncNow(true); Print("syncstats", Host(a[0]).FileMapManager.GetFileSyncStats()); });
+            Add("addfile", "<circle> <topic> <file path>", a => Print("addfile", Host(a[0]).AddUpdateFileAndMetadata(new FileMetadata { FileNameOnly = Path.GetFileName(a[2]), FileNameWithoutExtension = Path.GetFileNameWithoutExtension(a[2]) }, new SavedMultipleFileAddEntry { FilesFullPath = { a[2] } }, a[1])));
+            Add("sync", "<circle>", a => { Host(a[0]).FileMapManager.SyncNow(true); Print("sync", Host(a[0]).FileMapManager.GetFileSyncStats()); });
             Add("files", "<circle> <topic>", a => Print("files", Host(a[0]).GetDisplayFileRecordsForChannel(a[1])));
             Add("open", "<circle> <fmapID>", a =>
             {
                 dtoResult r = Host(a[0]).PrepareChannelFileForReadOnlyView(a[1], false, out string path, out bool mine);
                 Print("open", new { r, path, mine, Text = r.Result && File.Exists(path) ? File.ReadAllText(path) : null });
             });
-            Add("fetch", "<circle> <fmapID>", a => { var r = new dtoResult(); Print("fetch", new { Available = Host(a[0]).EnsureFileAvailableLocally(r, a[1], false), r }); });
+            Add("fetch", "<circle> <fmapID>", a => { var r = new dtoResult(); Print("fetch", new { Available = Host(a[0]).EnsureFileAvailableLocally(r, a[1], true), r }); });
+            Add("filebytes", "<circle> <fmapID>", a => { var h = Host(a[0]); var r = new dtoResult(); byte[] b = h.GetDecryptedCircleFileBytes(h.GetGlobalFileRecordFromFMAP(a[1]), ref r); Print("filebytes", new { r.Result, r.StringData1, Text = b == null ? null : System.Text.Encoding.UTF8.GetString(b) }); });
             Add("checkout", "<circle> <fmapID>", a => { var h = Host(a[0]); Print("checkout", h.EnsureCheckoutChannelFile(h.GetGlobalFileRecordFromFMAP(a[1]))); });
             Add("checkin", "<circle> <fmapID> <comment...>", a => { var h = Host(a[0]); Print("checkin", h.ReleaseChannelFile(h.GetGlobalFileRecordFromFMAP(a[1]), Rest(a, 2))); });
             Add("editpath", "<circle> <fmapID>", a => { var h = Host(a[0]); Print("editpath", h.GetChannelEditAttachmentsFullPath(h.GetGlobalFileRecordFromFMAP(a[1]))); });
@@ -206,28 +223,40 @@ namespace PAClient
                 Print("rename", Host(a[0]).AddUpdateFileAndMetadata(m, null, a[1]));
             });
             Add("deletefile", "<circle> <topic> <fmapID>", a => { var h = Host(a[0]); Print("deletefile", h.DeleteChannelFile(Topic(h, a[1]), a[2])); });
-            Add("keep", "<circle> <fmapID> <behavior>", a => { ClientShared.Instance.ReplicationBehaviorUpdate(a[0], a[1], PaObjectType.FileMap, Enum.Parse<FileReplicateBehavior>(a[2], true)); Print("keep", ClientShared.Instance.ReplicationBehaviorGetLockSafeCopy()); });
+            Add("keep", "<circle> <baseRevisionID> <behavior>", a => { ClientShared.Instance.ReplicationBehaviorUpdate(a[0], a[1], PaObjectType.FileMap, Enum.Parse<FileReplicateBehavior>(a[2], true)); Print("keep", ClientShared.Instance.ReplicationBehaviorGetLockSafeCopy()); });
             Add("syncstats", "<circle>", a => Print("syncstats", Host(a[0]).FileMapManager.GetFileSyncStats()));
 
             // J15 permissions
-            Add("setperm", "<circle> <security settings json...>", a => Print("setperm", Host(a[0]).SoMgr.SCU_CircleSetPermissions(JsonConvert.DeserializeObject<SecuritySettingsForContext>(Rest(a, 1)))));
+            Add("setperm", "<circle> <masterProfileID> <permission...>", a =>
+            {
+                // the circle's own ACL with this principal's entry replaced
+                SecuritySettingsForContext acl = SecurityCommon.GetACLForExactContext(a[0], string.Empty, PaObjectType.ContextCircle, a[0]);
+                acl.SecurityACEs.RemoveAll(ace => ace.PrincipalID.EqualsInsensitive(a[1]));
+                acl.SecurityACEs.Add(new SecurityACE { PrincipalID = a[1], PermissionsGranted = a.Skip(2).Select(p => Enum.Parse<SecPermission>(p, true)).ToList() });
+                Print("setperm", Host(a[0]).SoMgr.SCU_CircleSetPermissions(acl));
+            });
             Add("demand", "<circle> <topic> <permission...>", a => Print("demand", SecurityCommon.DemandSecurity(a[0], a[1], PaObjectType.ContextChannel, a[1], a.Skip(2).Select(p => Enum.Parse<SecPermission>(p, true)).ToList())));
 
             // J16 notifications
-            Add("notices", "", a => Print("notices", NotificationHubGlobal.Instance.GetAllEntries(string.Empty)));
-            Add("dismiss", "<messageID>", a => { NotificationHubGlobal.Instance.UserDismissedNotification(a[0]); Print("notices", NotificationHubGlobal.Instance.GetAllEntries(string.Empty)); });
-            Add("notify", "<circle> <topic> <notification settings json...>", a => { var h = Host(a[0]); Print("notify", h.SoMgr.SCU_SetNotificationSettings(h.GetMasterID(), a[1], JsonConvert.DeserializeObject<NotificationSettingsForContext>(Rest(a, 2)))); });
+            // a second device of this user joins with an invite that names the user's master profile
+            Add("invitedevice", "<circle> <email>", a => { FendaDorHost h = Host(a[0]); Print("invitedevice", h.SendInvite(new dtoInvite { CircleID = h.AppID, CustomerID = h.CustomerID, EmailAddress = a[1], MasterID = h.GetMasterID() })); });
+            Add("notices", "[search words...]", a => Print("notices", NotificationHubGlobal.Instance.GetAllEntries(string.Empty, Rest(a, 0))));
+            Add("dismiss", "<messageID>", a => { NotificationHubGlobal.Instance.UserDismissedNotification(a[0]); Print("dismiss", NotificationHubGlobal.Instance.GetAllEntries(string.Empty)); });
+            Add("notify", "<circle> <topic|global> <all|none|keywords...>", a =>
+            {
+                var h = Host(a[0]);
+                string match = a[2] == "all" ? NotificationSettingsForContext.NOTIF_SETTINGS_MATCH_ALL_ACTIVITY : a[2] == "none" ? string.Empty : Rest(a, 2);
+                var settings = new NotificationSettingsForContext { ComputerKeywordMatch = match, MobileKeywordMatch = match, ComputerPlaySound = true, MobilePlaySound = true };
+                Print("notify", h.SoMgr.SCU_SetNotificationSettings(h.GetMasterID(), a[1] == "global" ? NotificationSettingsForContext.NOTIF_SETTINGS_GLOBAL_CONTEXT : a[1], settings));
+            });
 
             // J17 search, J18 feedback, J20 profile
             Add("search", "<words...>", a => Print("search", new PaSearchLuceneSearch(PaSearchGlobal.Instance.LuceneIndex).SearchLucene(Rest(a, 0), 50)));
             Add("ticket", "<circle> <text...>", a => Print("ticket", Host(a[0]).SendTicket(dtoCustomerCommunication.CustomerCommunicationTypes.CCT_Feedback, dtoCustomerCommunication.FEEDBACK_GENERAL, Rest(a, 1))));
-            Add("profile", "<circle> <display name...>", a =>
-            {
-                var h = Host(a[0]);
-                MasterProfileSettings mpf = h.MasterProfile();
-                mpf.MasterProfileDisplayName = Rest(a, 1);
-                Print("profile", h.SoMgr.SCU_UploadNewMasterProfile(mpf));
-            });
+            Add("profile", "<circle> <display name...>", a => { var h = Host(a[0]); Print("profile", h.SoMgr.SCU_UploadNewMasterProfile(new MasterProfileSettings { MasterProfileID = h.GetMasterID(), MasterProfileDisplayName = Rest(a, 1) })); });
+            Add("picture", "<circle> <image file>", a => { var h = Host(a[0]); Print("picture", h.SoMgr.SCU_UploadNewMasterProfile(new MasterProfileSettings { MasterProfileID = h.GetMasterID(), MasterProfileImageThumbnailBase64 = Convert.ToBase64String(File.ReadAllBytes(a[1])) })); });
+            Add("devicename", "<circle> <device name...>", a => { var h = Host(a[0]); Print("devicename", h.SoMgr.SCU_UpdateDevice(h.MasterProfile(), FendaDorConfig.DeviceProfileID, Rest(a, 1), DevicePlatform.PLATFORM_UNSPECIFIED)); });
+            Add("profiles", "<circle>", a => { var h = Host(a[0]); Print("profiles", new { Mine = h.GetMasterID(), Profiles = h.PeerCache.GetMasterProfiles().Select(m => new { m.MasterProfileID, m.MasterProfileDisplayName, PictureBytes = m.GetMasterProfileImageBytesSafe().Length, Devices = m.MasterProfileDeviceProfiles?.Select(d => d.DeviceName) }) }); });
         }
     }
 }

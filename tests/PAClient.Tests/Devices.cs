@@ -156,7 +156,7 @@ namespace PAClient.Tests
             process = Process.Start(psi);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } };
             process.BeginOutputReadLine();
-            WaitFor("^device .* started");
+            WaitFor("^startup: \\{\"Status\":5"); // the saved circles are loaded
         }
 
         /// <summary>Types a command and waits for the line that answers it.</summary>

@@ -62,7 +62,7 @@ namespace PAClientShared
 		/// <summary>
 		/// Get encoder for the most extended non-UTF8 code page
 		/// </summary>
-		private static readonly Encoding encoder = Encoding.GetEncoding(1252);
+		private static readonly Encoding encoder = CodePagesEncodingProvider.Instance.GetEncoding(1252);
 
 		// Initial value and final XOR value used in the CRC algorithm
         private static readonly UInt64 poly = (0xffffffffL);
