@@ -29,7 +29,8 @@ namespace PAClient
 
         public string GetDeviceIdentifierOfSomeSort() { return Environment.MachineName; }
 
-        public PlatformCapability GetPlatformCapabilities() { return default(PlatformCapability); }
+        /// <summary>Files can be left in the cloud and fetched on request (the keep-on-device setting).</summary>
+        public PlatformCapability GetPlatformCapabilities() { return PlatformCapability.SelectiveDownloadAware; }
 
         public IEnumerable<string> FilesToDelete() { return new List<string>(); }
 

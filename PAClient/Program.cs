@@ -192,7 +192,7 @@ namespace PAClient
                 var cache = new ClientSideMessageCache(Host(a[0]));
                 Print("page", new { Info = cache.LoadPageOfMessages(a[1], int.Parse(a[2]), int.Parse(a[3]), null, null, null, null, null), cache.CurrentMessages });
             });
-            Add("markread", "<circle> <topic>", a => { Host(a[0]).SetLastReadTime(a[1], G.TimeFix.UtcNow, MessageSubTypes.ChannelMessaging); Print("unread", Host(a[0]).GetUnreadCountForCircle()); });
+            Add("markread", "<circle> <topic>", a => { Host(a[0]).SetLastReadTime(a[1], G.TimeFix.UtcNow, MessageSubTypes.ChannelMessaging); Print("markread", Host(a[0]).GetUnreadCountForCircle()); });
             Add("unread", "<circle>", a => Print("unread", new { Total = Host(a[0]).GetUnreadCountForCircle(), Stats = Host(a[0]).GetUnreadStats() }));
 
             // J11 presence

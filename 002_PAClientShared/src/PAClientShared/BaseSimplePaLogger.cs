@@ -389,10 +389,11 @@ namespace PAClientShared
                         break;
                 }
 
-                int index = 0;
-                while (output.Length < logSize && index < entries.Length - 1)
+                // newest first: walks back from the newest entry until logSize is reached
+                int index = entries.Length - 1;
+                while (output.Length < logSize && index >= 0)
                 {
-                    output = entries[index++] + Environment.NewLine + output;
+                    output = output + entries[index--] + Environment.NewLine;
                 }
             }
             catch (Exception ex)

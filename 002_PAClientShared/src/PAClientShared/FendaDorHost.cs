@@ -4488,12 +4488,17 @@ namespace PAClientShared
                             return ret;
                         }
 
-                        using (var fileStream = new FileStream(fileName, FileMode.Create))
+                        string fmapID;
+                        using (CircleTempfile plainFile = new CircleTempfile(this))
                         {
-                            stream.CopyTo(fileStream);
-                        }
+                            using (var fileStream = new FileStream(plainFile.FilePath, FileMode.Create))
+                            {
+                                stream.CopyTo(fileStream);
+                            }
 
-                        string fmapID = FileMapManager.RecordPrivateFile(channelID, fileName, true, true, true, true, true);
+                            // stored encrypted, as the file map records it
+                            fmapID = FileMapManager.StoredPrivateFile(fileNameWithExt, plainFile.FilePath, channelID, true, true, true, true, true);
+                        }
 
                         FileRecord frec = GetGlobalFileRecordFromFMAP(fmapID);
                         if (frec != null)
