@@ -88,7 +88,8 @@ namespace PAClient.Tests
             Assert.NotEmpty(cloud);
             Assert.DoesNotContain(text, cloud);
             string deviceA = (string)Device.Json(c.A.Do("status"))["DeviceProfileID"];
-            Assert.Contains((string)rec["FmapID"], Blob(c.A, c, $"SYS.{deviceA}.FMAP.CH.{c.GeneralTopicId}"));
+            // the file map goes up after the file it names
+            WaitUntil(() => { c.A.Do("sync " + c.CircleId); return Blob(c.A, c, $"SYS.{deviceA}.FMAP.CH.{c.GeneralTopicId}").Contains((string)rec["FmapID"]); });
 
             JToken onB = SyncUntil(c.B, c, shared, r => r != null);
             WaitUntil(() => File.Exists(LocalCopy(c.B, c, onB)));
