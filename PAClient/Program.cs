@@ -193,6 +193,13 @@ namespace PAClient
                 Print("page", new { Info = cache.LoadPageOfMessages(a[1], int.Parse(a[2]), int.Parse(a[3]), null, null, null, null, null), cache.CurrentMessages });
             });
             Add("markread", "<circle> <topic>", a => { Host(a[0]).SetLastReadTime(a[1], G.TimeFix.UtcNow, MessageSubTypes.ChannelMessaging); Print("markread", Host(a[0]).GetUnreadCountForCircle()); });
+            Add("comment", "<circle> <topic> <fmapID> <thread> <text...>", a => Print("comment", UserInterfaceShared.SendMarkupTextMessage(MessageTypes.MarkupText, MessageSubTypes.DocumentComment, Host(a[0]), Rest(a, 4), a[1], a[3], a[2], string.Empty)));
+            Add("comments", "<circle> <fmapID>", a =>
+            {
+                var h = Host(a[0]);
+                h.GetCommentCount(h.GetGlobalFileRecordFromFMAP(a[1]), out int fresh, out int total, out DateTime earliest, out DateTime latest, out int threads);
+                Print("comments", new { fresh, total, earliest, latest, threads });
+            });
             Add("unread", "<circle>", a => Print("unread", new { Total = Host(a[0]).GetUnreadCountForCircle(), Stats = Host(a[0]).GetUnreadStats() }));
 
             // J11 presence

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -153,6 +154,23 @@ namespace PAClient.Tests
 
             c.B.Do($"markread {c.CircleId} {g}");
             Assert.Equal(0, Unread(c.B, c.CircleId, g));
+        }
+
+        [Fact]
+        public void J10_CommentsOnAFileAreCountedAndDropOutOfNewOnceTheThreadIsRead()
+        {
+            CircleOfTwo c = hosts.SharedCircle;
+            string g = c.GeneralTopicId, path = Path.Combine(Path.GetTempPath(), "c" + Id() + ".txt");
+            File.WriteAllText(path, "commented");
+            Assert.True((bool)Device.Json(c.A.Do($"share {c.CircleId} {g} {path}"))["Result"]);
+            string fmap = (string)Device.Json(c.A.Do($"files {c.CircleId} {g}")).First(f => (string)f["FileName"] == Path.GetFileName(path))["FmapID"];
+            SyncUntil(c.B, c.CircleId, $"files {c.CircleId} {g}", fmap);
+
+            string thread = "thread" + Id();
+            c.A.Do($"comment {c.CircleId} {g} {fmap} {thread} first remark");
+            SyncUntil(c.B, c.CircleId, $"comments {c.CircleId} {fmap}", "\"fresh\":1,\"total\":1,.*\"threads\":1");
+            c.B.Do($"markread {c.CircleId} {thread}");
+            Assert.Contains("\"fresh\":0,\"total\":1", c.B.Do($"comments {c.CircleId} {fmap}"));
         }
 
         [Fact]
