@@ -60,8 +60,7 @@ namespace PAClient
 
         public string GetAvatarPathForMasterProfile(MasterProfileSettings master)
         {
-            byte[] bytes = master.GetMasterProfileImageBytesSafe();
-            return bytes == null || bytes.Length == 0 ? string.Empty : GetFilePathForThumbnail(bytes, true);
+            return GetFilePathForThumbnail(UserInterfaceShared.GetMasterProfileImageBytesSafe(master), true);
         }
 
         public string GetMD5ImagePath(string mpfID, FendaDorHost host)
@@ -130,9 +129,5 @@ namespace PAClient
         static ConsoleLogger() { DeviceInfoText = Environment.MachineName; }
 
         public ConsoleLogger(string name) { LoggerName = name; }
-
-        public override IPALog GetLogger(string loggerName) { return new ConsoleLogger(loggerName); }
-
-        public override IPALog GetSubLogger(string logID) { return new ConsoleLogger(LoggerName + "." + logID); }
     }
 }

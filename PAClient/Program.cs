@@ -263,7 +263,7 @@ namespace PAClient
             Add("profile", "<circle> <display name...>", a => { var h = Host(a[0]); Print("profile", h.SoMgr.SCU_UploadNewMasterProfile(new MasterProfileSettings { MasterProfileID = h.GetMasterID(), MasterProfileDisplayName = Rest(a, 1) })); });
             Add("picture", "<circle> <image file>", a => { var h = Host(a[0]); Print("picture", h.SoMgr.SCU_UploadNewMasterProfile(new MasterProfileSettings { MasterProfileID = h.GetMasterID(), MasterProfileImageThumbnailBase64 = Convert.ToBase64String(File.ReadAllBytes(a[1])) })); });
             Add("devicename", "<circle> <device name...>", a => { var h = Host(a[0]); Print("devicename", h.SoMgr.SCU_UpdateDevice(h.MasterProfile(), FendaDorConfig.DeviceProfileID, Rest(a, 1), DevicePlatform.PLATFORM_UNSPECIFIED)); });
-            Add("profiles", "<circle>", a => { var h = Host(a[0]); Print("profiles", new { Mine = h.GetMasterID(), Profiles = h.PeerCache.GetMasterProfiles().Select(m => new { m.MasterProfileID, m.MasterProfileDisplayName, PictureBytes = m.GetMasterProfileImageBytesSafe().Length, Devices = m.MasterProfileDeviceProfiles?.Select(d => d.DeviceName) }) }); });
+            Add("profiles", "<circle>", a => { var h = Host(a[0]); Print("profiles", new { Mine = h.GetMasterID(), Profiles = h.PeerCache.GetMasterProfiles().Select(m => new { m.MasterProfileID, m.MasterProfileDisplayName, PictureBytes = UserInterfaceShared.GetMasterProfileImageBytesSafe(m)?.Length ?? 0, Devices = m.MasterProfileDeviceProfiles?.Select(d => d.DeviceName) }) }); });
         }
     }
 }

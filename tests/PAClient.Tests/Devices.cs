@@ -201,8 +201,11 @@ namespace PAClient.Tests
             }
         }
 
-        /// <summary>Repeats a command until its answer matches, for what arrives on the hosts' own timers.</summary>
-        public string Poll(string command, string pattern, int seconds = 120)
+        /// <summary>
+        /// Repeats a command until its answer matches, for what arrives on the hosts' own timers; between tries it
+        /// types the other command if one is given.
+        /// </summary>
+        public string Poll(string command, string pattern, int seconds = 120, string between = null)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
@@ -212,6 +215,8 @@ namespace PAClient.Tests
                     return line;
                 if (DateTime.UtcNow > end)
                     throw new TimeoutException($"'{command}' never matched {pattern}; last: {line}");
+                if (between != null)
+                    Do(between);
                 Thread.Sleep(2000);
             }
         }

@@ -46,17 +46,7 @@ namespace PAClient.Tests
         /// </summary>
         static string SyncUntil(Device d, string circle, string command, string pattern, int seconds = 150)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (true)
-            {
-                string line = d.Do(command);
-                if (Regex.IsMatch(line, pattern))
-                    return line;
-                if (DateTime.UtcNow > end)
-                    throw new TimeoutException($"'{command}' never matched {pattern}; last: {line}");
-                d.Do("sync " + circle);
-                Thread.Sleep(3000);
-            }
+            return d.Poll(command, pattern, seconds, "sync " + circle);
         }
 
         [Fact]

@@ -399,7 +399,7 @@ namespace PAClientShared
                     {
                         var master = Host.PeerCache.GetMasterProfileByID(masterProfileId);
                         if (master != null)
-                            ImageRelated.SaveThumbnailFileToDisk(master.GetMasterProfileImageBytesSafe());
+                            ImageRelated.SaveThumbnailFileToDisk(UserInterfaceShared.GetMasterProfileImageBytesSafe(master));
                         else
                             log.InfoFormat("{0} failed to get GetMasterProfileByID for mpf:{1}", new StackFrame().GetMethod().Name, masterProfileId);
                     }

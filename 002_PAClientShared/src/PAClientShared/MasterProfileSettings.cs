@@ -374,27 +374,6 @@ namespace PAClientShared
             }
         }
 
-        /// <summary>
-        /// The thumbnail image decoded from MasterProfileImageThumbnailBase64; empty when there is
-        /// none or it does not decode.
-        /// </summary>
-        public byte[] GetMasterProfileImageBytesSafe()
-        {
-            byte[] imageBytes = new byte[0];
-            try
-            {
-                if (this.MasterProfileImageThumbnailBase64.NotNullEmpty())
-                {
-                    imageBytes = Convert.FromBase64String(this.MasterProfileImageThumbnailBase64);
-                }
-            }
-            catch (Exception ex)
-            {
-                EH.StdLogException(log, ex, ReflectionHelper.PrintNameVal(() => MasterProfileID, false));
-            }
-            return imageBytes;
-        }
-
         public void PopulateValues(Dictionary<string, object> vals)
         {
             vals[USER_PROFILE_BUILTIN_FULLNAME] = this.MasterProfileDisplayName;
