@@ -487,6 +487,8 @@ namespace NorneVio
 
                 if (m_MainTimer != null)
                 { m_MainTimer.Change(-1, -1); }
+                // a pass in progress holds the file-sync mutex and ends at its next m_Stopped check
+                using (GetFileSyncMutex(0)) { }
             }
             catch (Exception ex) { EH.StdLogException(log, ex); }
         }
