@@ -333,6 +333,7 @@ namespace AzureCommsCommon
             { 
 
                 EH.StdLogException(log, e); 
+                return null;
             }
 
             return results;
