@@ -224,9 +224,9 @@ namespace NorneVio
 
         public static long ToMicroseconds(this DateTime dt)
         {
-            // The result is in ticks since 1970 and not microseconds, because one tick is 100 ns.
+            // The result is in microseconds since 1970. One tick is 100 ns, so ten ticks make one microsecond.
             // The input's kind is ignored.
-            return (dt.Ticks - (new DateTime(1970, 1, 1)).Ticks);
+            return (dt.Ticks - (new DateTime(1970, 1, 1)).Ticks) / 10;
         }
 
         public static long ToEpoch(this DateTime dt)
