@@ -22,7 +22,7 @@ namespace NorneVio
         private static readonly Type ThisDeclaringType = typeof(EH);
         /// <summary>
         /// Shared throttle table keyed by the formatted message, ignoring case. Entries are added
-        /// for each new message and are never removed, and there is no lock around it.
+        /// for each new message and are never removed, and LogOnce locks on it to read and write it.
         /// </summary>
         public static Dictionary<string, DateTime> dicLogMsgsAndTime = new Dictionary<string, DateTime>(StringComparer.CurrentCultureIgnoreCase);
         /// <summary>
@@ -265,27 +265,30 @@ namespace NorneVio
                 // different arguments is throttled separately.
                 string msg = string.Format(msgFormat, args);
 
-                if (bIsNewException == false)
+                lock (dicLogMsgsAndTime)
                 {
-                    TimeSpan tsLogMessageResendDelay = new TimeSpan(0, nWithinMinutes ?? int.MinValue, 0);
-                    if (dicLogMsgsAndTime.ContainsKey(msg))
+                    if (bIsNewException == false)
                     {
-                        DateTime lastTimeWritten = dicLogMsgsAndTime[msg];
-                        TimeSpan age = DateTime.Now.Subtract(lastTimeWritten);
-                        // The check is strictly greater, so a repeat within the window is
-                        // suppressed. Example: with a 5-minute window, a repeat after 3 minutes is
-                        // dropped and one after 6 minutes is written.
-                        if (age > tsLogMessageResendDelay)
+                        TimeSpan tsLogMessageResendDelay = new TimeSpan(0, nWithinMinutes ?? int.MinValue, 0);
+                        if (dicLogMsgsAndTime.ContainsKey(msg))
+                        {
+                            DateTime lastTimeWritten = dicLogMsgsAndTime[msg];
+                            TimeSpan age = DateTime.Now.Subtract(lastTimeWritten);
+                            // The check is strictly greater, so a repeat within the window is
+                            // suppressed. Example: with a 5-minute window, a repeat after 3 minutes is
+                            // dropped and one after 6 minutes is written.
+                            if (age > tsLogMessageResendDelay)
+                                bIsNewException = true;
+                        }
+                        else
                             bIsNewException = true;
                     }
-                    else
-                        bIsNewException = true;
+                    //Update the saved message date
+                    if (bIsNewException == true)
+                        dicLogMsgsAndTime[msg] = DateTime.Now;
                 }
                 if (bIsNewException == true)
                 {
-                    //Update the saved message date
-                    dicLogMsgsAndTime[msg] = DateTime.Now;
-
                     log.LogAtLevel(ThisDeclaringType, msg, level);	//log controls if it gets displayed without having an object here to turn the debugger off manually.
 
                     if (bDoAssert)
