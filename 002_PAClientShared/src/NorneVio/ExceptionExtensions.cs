@@ -151,7 +151,8 @@ namespace NorneVio
                 //{System.AggregateException: One or more errors occurred. ---> Microsoft.WindowsAzure.Storage.StorageException: The remote server returned an error: (404) Not Found. ---> System.Net.WebException: The remote server returned an error: (404) Not Found.
                 if (ex is AggregateException && ((ex as AggregateException).InnerExceptions[0].Message.Contains("404")))
                     bIsCloudNotFound = true;
-                if (ex.HResult == -2146233088)
+                // Without the status code in the text, the storage client says the blob or container "does not exist".
+                if (ex.HResult == -2146233088 && (ex.Message.Contains("404") || ex.Message.Contains("does not exist")))
                     bIsCloudNotFound = true;
             }
             return bIsCloudNotFound;
