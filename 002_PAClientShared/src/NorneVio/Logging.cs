@@ -71,6 +71,7 @@ namespace NorneVio
             if (fmt.NotNullEmpty())
                 msg = string.Format(fmt, args);
             result.MessageText = msg;
+            result.Result = false;
             EH.StdLogException(log, ex, ReflectionHelper.PrintNameVal(() => msg, false));
         }
 
