@@ -466,7 +466,7 @@ namespace NorneVio
                     {
                         bSubFolderSuccess = Paths.CopyFolderRecurse(source_sub_dir_info.FullName,
                             Path.Combine(target_info.FullName, source_sub_dir_info.Name),
-                            recursive);
+                            recursive, skipBusyFiles);
                         if (bSubFolderSuccess)
                         {
                             bRes = true;
