@@ -28,8 +28,16 @@ namespace PAClient.Tests
                     dev.WaitFor("^shutdown: " + step);
 
                 dev.Start();
-                Assert.Equal(Regex.Match(first, "DeviceProfileID\":\"([^\"]+)").Value, Regex.Match(dev.Do("status"), "DeviceProfileID\":\"([^\"]+)").Value);
+                string id = Regex.Match(first, "DeviceProfileID\":\"([^\"]+)").Value;
+                Assert.Equal(id, Regex.Match(dev.Do("status"), "DeviceProfileID\":\"([^\"]+)").Value);
                 Assert.Equal(pub, File.ReadAllText(Path.Combine(dev.FendadorFolder, "User.pub")));
+
+                // settings cut short by an interrupted write come back from their backup
+                dev.Quit();
+                string settings = Path.Combine(dev.FendadorFolder, "ClientSettings.json");
+                File.WriteAllText(settings, File.ReadAllText(settings).Substring(0, 100));
+                dev.Start();
+                Assert.Equal(id, Regex.Match(dev.Do("status"), "DeviceProfileID\":\"([^\"]+)").Value);
             }
         }
     }

@@ -61,8 +61,9 @@ namespace PAClientShared
         }
 
         /// <summary>
-        /// loaded tells apart a real load from a fallback. When the file is missing, holds "null",
-        /// or fails to parse, it is replaced with defaults, which overwrites the file and its .bak.
+        /// loaded tells apart a real load from a fallback. When the file holds "null" or fails to
+        /// parse, a parsable .bak is used and saved back; otherwise, or when the file is missing,
+        /// it is replaced with defaults, which overwrites the file and its .bak.
         /// </summary>
         private static T LoadOrNew<T>(ref bool loaded, ref T loadedObject, string jsonPath) where T : IBasePersistedJson, new()
         {
@@ -95,6 +96,25 @@ namespace PAClientShared
             {
                 EH.StdLogException(log, ex, ()=>jsonPath); 
                }
+
+            string bakPath = Path.ChangeExtension(jsonPath, "bak");
+            if (!loaded && File.Exists(jsonPath) && File.Exists(bakPath))
+            {
+                try
+                {
+                    loadedObject = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(File.ReadAllText(bakPath));
+                    if (loadedObject != null)
+                    {
+                        loadedObject.SetJsonFilePath(jsonPath);
+                        loadedObject.Save();
+                        loaded = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    EH.StdLogException(log, ex, ()=>bakPath);
+                }
+            }
 
             if (!loaded)
             {
