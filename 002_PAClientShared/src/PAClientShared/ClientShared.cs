@@ -83,6 +83,9 @@ namespace PAClientShared
 
         private Dictionary<string, FendaDorHost> m_fendaDors;
         public Dictionary<string, FendaDorHost> FendaDors { get { return m_fendaDors; } }
+        // Taken only around one read or write of m_fendaDors. The load holds m_fendaDors itself
+        // while it builds a host, and a host being built looks hosts up from other threads.
+        private readonly object m_fendaDorsEntryLock = new object();
 
 
         private Type m_fileSyncerType;
@@ -436,7 +439,8 @@ namespace PAClientShared
                             pah = new FendaDorHost(circleID, customerID, fileSyncer, msgPushPopper, m_webService, masterID, false, first, "");
                             log.InfoFormat("DONE new PAH: {0}", circleID);
 
-                            m_fendaDors[circleID] = pah;
+                            lock (m_fendaDorsEntryLock)
+                                m_fendaDors[circleID] = pah;
                         }
 
                         // This runs outside the lock, so slow replication does not hold up other
@@ -575,7 +579,10 @@ namespace PAClientShared
             FendaDorHost host = null;
             // Throws if called before StartUp has created the dictionary. A missing ID returns
             // null and logs a warning.
-            FendaDors.TryGetValue(ID, out host);
+            lock (m_fendaDorsEntryLock)
+            {
+                FendaDors.TryGetValue(ID, out host);
+            }
 
             if (host == null)
                 log.WarnFormat("{0} did not find host {1}", new System.Diagnostics.StackFrame().GetMethod().Name, ID);
@@ -686,7 +693,8 @@ namespace PAClientShared
                     // The indexer throws if the load skipped this ID, for example when shutdown is
                     // in progress or an ID is empty. That exception is caught below and results in
                     // null.
-                    pah = m_fendaDors[hostId];
+                    lock (m_fendaDorsEntryLock)
+                        pah = m_fendaDors[hostId];
                 }
                 else
                 {

@@ -2348,9 +2348,10 @@ namespace PAClientShared
 
             internal static void RecordPrivateFileForCircleID(string circleID, string channelID, string fullPath, bool showInDocuments, bool userCircleAttachment, bool revisionable, bool localStoreAsCloudName)
             {
-                if (ClientShared.Instance.FendaDors.ContainsKey(circleID))
+                FendaDorHost host = ClientShared.Instance.GetFendadorHostByID(circleID);
+                if (host != null)
                 {
-                    ClientShared.Instance.FendaDors[circleID].RecordPrivateFile(channelID, fullPath, showInDocuments, userCircleAttachment, revisionable, localStoreAsCloudName);
+                    host.RecordPrivateFile(channelID, fullPath, showInDocuments, userCircleAttachment, revisionable, localStoreAsCloudName);
                 }
                 else 
                 {

@@ -715,10 +715,10 @@ namespace PAClientShared
             try
             {
                 // The real-time dismissal is sent only when the app is loaded in FendaDors.
-                // Otherwise it is skipped without any error.
-                if (ClientShared.Instance.FendaDors.ContainsKey(entry.paqre_AppID))
+                // Otherwise it is skipped, and the lookup logs a warning.
+                FendaDorHost host = ClientShared.Instance.GetFendadorHostByID(entry.paqre_AppID);
+                if (host != null)
                 {
-                    FendaDorHost host = ClientShared.Instance.FendaDors[entry.paqre_AppID];
                     host.SendTransientEncrypted(MessageTypes.NotificationDismissed, MessageSubTypes.NOTIFICATION_DISMISSAL, entry.paqre_SourceMsgID, string.Empty, host.GetMasterID(), string.Empty, string.Empty, string.Empty, false);
                 }
             }
