@@ -93,9 +93,7 @@ namespace PAClientShared
                         if (keyPosition == -1)
                             keyPosition = messagesFillOutMasterProfileDetails.Count - 1;
 
-                        var targetPageInRange = (int)(keyPosition / pageSize);
-                        if (keyPosition % pageSize > 0 || targetPageInRange == 0)
-                            targetPageInRange++;
+                        var targetPageInRange = keyPosition / pageSize + 1;
 
                         theRange = messagesFillOutMasterProfileDetails.Take(targetPageInRange * pageSize).ToList();
                         retVal.StreamPageIndex = targetPageInRange;
