@@ -164,6 +164,10 @@ namespace PAClient.Tests
             Assert.True((bool)Device.Json(c.A.Do($"revert {c.CircleId} {id}"))["Result"]);
             Assert.True((bool)Device.Json(c.B.Do($"checkout {c.CircleId} {id}"))["Result"]);
             Assert.True((bool)Device.Json(c.B.Do($"revert {c.CircleId} {id}"))["Result"]);
+
+            // a copy left over from an earlier checkout gives way to the current revision
+            File.WriteAllText((string)Device.Json(c.A.Do($"editpath {c.CircleId} {id}")), "stale");
+            Assert.Equal("locked", File.ReadAllText((string)Device.Json(c.A.Do($"checkout {c.CircleId} {id}"))["StringData1"]));
         }
 
         [Fact]

@@ -4036,7 +4036,7 @@ namespace PAClientShared
                             ret = SoMgr.SCU_CheckInOutFileVerifiedCloudCall (fileRec, false);
                             if (ret.Result)
                             {
-                                Paths.SafeDelete(editFileName);
+                                Paths.SafeDelete(GetChannelEditAttachmentsFullPath(fileRec));
                                 ret             = PrepareChannelFileForEditing(fileRec, out editFileName);
                                 ret.StringData1 = editFileName;
                             }
