@@ -286,12 +286,19 @@ namespace PAClientShared
 
             // check for overwrite of existing (by filename) in the INCOMING map
             var alreadyAdded = false;
-            // The match is by file name, ignoring case. The existing entry is reused only if it is
+            // The match is by file name, ignoring case, within the same channel. The existing entry is reused only if it is
             // the latest revision and not deleted, otherwise a fresh entry is created with the
             // same name.
             if (this.TryGetFileMapEntry(fn, out fileRec, mutexName))
             {
-                if (fileMapMgr.IsLatestRevision(fileRec) == true)
+                fileRec = (from p in this.Files.Values
+                           where p.FileName.ToLower() == fn.ToLower()
+                                 && string.Equals(p.TopicID ?? string.Empty, channelID ?? string.Empty, StringComparison.Ordinal)
+                                 && fileMapMgr.IsLatestRevision(p) == true
+                                 && fileMapMgr.IsFileDeleted(p) == false
+                           select p
+                ).FirstOrDefault();
+                if (fileRec != null && fileMapMgr.IsLatestRevision(fileRec) == true)
                 {
                     if (fileMapMgr.IsFileDeleted(fileRec) == false)
                     {
