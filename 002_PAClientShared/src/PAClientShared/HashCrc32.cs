@@ -297,7 +297,8 @@ namespace PAClientShared
 				st.Position = beginPosition;
 
 				// Loop through all the data
-				using (BufferedStream bufferedReader = new BufferedStream(st)) 
+				// Not disposed, because disposing the wrapper would close the caller's stream.
+				BufferedStream bufferedReader = new BufferedStream(st);
 				{
 					for (index = beginPosition; index < lenData; index++)
 					{
