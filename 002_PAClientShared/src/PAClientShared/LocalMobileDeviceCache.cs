@@ -47,10 +47,9 @@ namespace PAClientShared
                             }
                         }
 
-                        // The cache holds the same list instance as ret. On a miss the caller
-                        // receives the cached list itself, and changes it makes will alter the
-                        // cache.
-                        m_AllMobileDevicesLocallyRegistered = ret;  //save cache so that if needed again it's faster;
+                        // The cache holds its own copy of ret, so changes the caller makes to
+                        // the returned list do not alter the cache.
+                        m_AllMobileDevicesLocallyRegistered = new List<string>(ret);  //save cache so that if needed again it's faster;
                         log.InfoFormat("{0} cache miss, calculated all local mobile devices, count {1}",new System.Diagnostics.StackFrame().GetMethod().Name, m_AllMobileDevicesLocallyRegistered.Count);
                     }
                     else
