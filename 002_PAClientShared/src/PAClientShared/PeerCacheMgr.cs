@@ -94,13 +94,11 @@ namespace PAClientShared
 			{
 				using (new PaMutex(m_InstanceMutexName, PaConstants.Threading.MUTEX_MEDIUM_WAIT, true))
 				{
-					var myDeviceID = FendaDorConfig.DeviceProfileID;
-					var mpf = Host.PeerCache.GetMasterProfileCurrentUser();
-					// This uses the current user's profile and this device's own ID, so the mpfID
-					// and deviceID arguments only show up in the error log. If the current user's
+					var mpf = GetMasterProfileByID(mpfID);
+					// This looks up the requested device within the requested profile. If that
 					// profile is not loaded, mpf is null and the result stays Unknown after the
 					// exception is logged.
-					var thisDevice = mpf.MasterProfileDeviceProfiles.Where(qry => qry.DeviceProfileID.EqualsInsensitive(myDeviceID)).FirstOrDefault();
+					var thisDevice = mpf.MasterProfileDeviceProfiles.Where(qry => qry.DeviceProfileID.EqualsInsensitive(deviceID)).FirstOrDefault();
 					if (thisDevice != null)
 						res = thisDevice.Platform;
 				}
