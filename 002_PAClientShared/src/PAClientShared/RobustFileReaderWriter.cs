@@ -195,6 +195,7 @@ namespace PAClientShared
 											}
 											else
 											{
+												messages.Clear ();
 												ClientShared.SleepSafe (100);
 											}
 										}
@@ -364,6 +365,7 @@ namespace PAClientShared
 
 							// Possibly in use
 							Paths.SafeDelete(currentTempFile);
+							return ret;
 						}
 					}
 
