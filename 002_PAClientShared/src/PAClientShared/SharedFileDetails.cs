@@ -57,9 +57,9 @@ namespace PAClientShared
         #region overrides
         public override string ToString()
         {
-            // Throws if Keywords is null, which includes a blank object.
+            // Shows no keywords if Keywords is null, which includes a blank object.
             return string.Format("Description:{0} Deleted:{1} Keywords:{2}",
-                this.Description, this.Deleted, string.Join(",", this.Keywords));
+                this.Description, this.Deleted, string.Join(",", this.Keywords ?? new List<string>()));
         }
         #endregion
 
