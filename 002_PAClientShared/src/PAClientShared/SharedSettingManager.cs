@@ -589,8 +589,8 @@ namespace PAClientShared
 
         /// <summary>
         /// The historical profile ID wins over the one from the invite. If both are empty the
-        /// method returns true without doing anything. When the download succeeds it returns true
-        /// even if the upload fails.
+        /// method returns true without doing anything. When the download succeeds it returns the
+        /// upload result, or true when no upload is needed.
         /// </summary>
         public bool SCU_AuthCompleteRecordDeviceInMasterProfile(string masterID_from_invite, string deviceProfileID, string historicalMPFID)
         {
@@ -651,13 +651,13 @@ namespace PAClientShared
 
                         if (needsUpload)
                         {
-                            cloudPrefs.UploadSharedCloudFile(cloudMPF);
+                            ret = cloudPrefs.UploadSharedCloudFile(cloudMPF);
                         }
                         else
                         {
                             cloudPrefs.ReleaseLock();
+                            ret = true;
                         }
-                        ret = true;
                     }
                     else
                     {
@@ -1854,11 +1854,13 @@ namespace PAClientShared
                     if (fileDetails == null)
                     {
                         Logging.LogSetErrorMessage(log, ret, "Unable to find lock information for the file. File details: '{0}'", fmapBaseRevisionID);
+                        sharedTopicSettings.ReleaseLock();
                         return ret;
                     }
                     else if (fileDetails.LockedByDeviceProfileID.EqualsInsensitive(FendaDorConfig.DeviceProfileID) == false)
                     {
                         Logging.LogSetErrorMessage(log, ret, "The file is not locked by the current user. Lock details: '{0}'", fileDetails.LockedByDeviceProfileID);
+                        sharedTopicSettings.ReleaseLock();
                         return ret;
                     }
 
