@@ -173,10 +173,14 @@ namespace PAClientShared
                 {
                     char c = inString[nIndex];
 
-                    // Replace 'true' smart quotes with plain double-quote char
-                    if (c == '“' || c == '”' || c == '‘' || c == '’')
+                    // Replace 'true' smart quotes with plain double-quote or single-quote char
+                    if (c == '“' || c == '”')
                     {
                         c = '\"';
+                    }
+                    else if (c == '‘' || c == '’')
+                    {
+                        c = '\'';
                     }
 
                     if (c > cnLargestInt7BitAscii)  // string class promotes char to Int32 to do just this signed comparison if you're wondering why it doesn't work on unsigned char
@@ -235,7 +239,7 @@ namespace PAClientShared
             bool bNeedsSpecialProcessing = false;
 
             // detect if CR is present - CR is important or the CSV file can't be imported to Excel...Excel, geez...
-            if (outString.IndexOf("\r") >= 0)
+            if (outString.IndexOf("\r") >= 0 || outString.IndexOf("\n") >= 0)
                 bNeedsSpecialProcessing = true;
 
             // detect embdded , (comma separated string means these commas need to be "protected"
@@ -354,7 +358,10 @@ namespace PAClientShared
             {
                 log.InfoFormat(string.Format("FormatForUrl {0}  {1}",(int)c, c.ToString()));
             }
-            returnStr = returnStr.Replace(" ", "%20"); // do this first before rest of the "escaping"
+            returnStr = returnStr.Replace("%", "%25"); // do this first before rest of the "escaping"
+            returnStr = returnStr.Replace(" ", "%20");
+            returnStr = returnStr.Replace("#", "%23");
+            returnStr = returnStr.Replace("=", "%3D");
             returnStr = returnStr.Replace(":", "%3A");
             returnStr = returnStr.Replace("/", "%2F");
             returnStr = returnStr.Replace("$", "%24");
@@ -1584,9 +1591,8 @@ namespace PAClientShared
 
         public static string ExtractInitials(this string name)
         {
-            name = name.TrimStart(' ');         // if there is a space in the firstname it means the first is null and shouldn't add to the initial
+            name = name.Trim(' ');         // if there is a space in the firstname it means the first is null and shouldn't add to the initial
 
-            int nameStart = name.IndexOf(' ') + 1;
             int firstLetterPosition = name.LastIndexOf(' ') + 1; // this is the first letter of the last name
 
             string initials = name.Substring(0, 1); // this is the first letter of the first name
@@ -1594,7 +1600,7 @@ namespace PAClientShared
 
             if (firstLetterPosition > 0)
             {
-                initials += name.Substring(nameStart, 1);       //only adds the second initial if there is a space in the name
+                initials += name.Substring(firstLetterPosition, 1);       //only adds the second initial if there is a space in the name
             }
 
             return initials;
