@@ -51,7 +51,13 @@ namespace MessagesPCL
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int h = FileName == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(FileName);
+                h = h * 31 + LastWriteUTC.GetHashCode();
+                h = h * 31 + FileSize.GetHashCode();
+                return h;
+            }
         }
         /// <summary>
         /// Two files match when name (ignoring case), write time to the second and size all agree.
