@@ -29,8 +29,8 @@ namespace MessagesPCL
 		/// </summary>
 		public static List<MessageTypes> DocumentEvents = new List<MessageTypes>() { MessageTypes.FileAdd, MessageTypes.FileDelete, MessageTypes.FileChange };
         /// <summary>
-        /// Types that belong in a chat stream. Both IsChatMsg and IsFileEvent test membership in
-        /// this list, so adding a type here changes both answers.
+        /// Types that belong in a chat stream. IsChatMsg tests membership in this list, so adding
+        /// a type here changes its answer.
         /// </summary>
         public static List<MessageTypes> ChatStreamRelatedMessageTypes = new List<MessageTypes>() { MessageTypes.MarkupText, MessageTypes.MessageMarkupTextEdited, 
             																						MessageTypes.MessageDeleted, MessageTypes.ImageBase64,
@@ -184,7 +184,7 @@ namespace MessagesPCL
 			bool bIsFileEvent = false;
 			MessageTypes msgTypeEnum = (MessageTypes)msgType;
 
-			if (ChatStreamRelatedMessageTypes.Contains(msgTypeEnum))
+			if (DocumentEvents.Contains(msgTypeEnum) || msgTypeEnum == MessageTypes.FileNewRevision)
 				bIsFileEvent = true;
 
 			return bIsFileEvent;
@@ -349,14 +349,13 @@ namespace MessagesPCL
 
         /// <summary>
         /// Runs after each protobuf deserialization and lowercases UserID and AppID, so comparisons
-        /// can assume lowercase ids. A message deserialized without either field would make this
-        /// throw.
+        /// can assume lowercase ids. A message deserialized without either field keeps it null.
         /// </summary>
         [ProtoAfterDeserialization]
         public void Normalize()
         {
-            UserID = UserID.ToLower();
-            AppID = AppID.ToLower();
+            UserID = UserID?.ToLower();
+            AppID = AppID?.ToLower();
         }
 
         /// <summary>
