@@ -289,16 +289,9 @@ namespace PAClientShared
             // The match is by file name, ignoring case, within the same channel. The existing entry is reused only if it is
             // the latest revision and not deleted, otherwise a fresh entry is created with the
             // same name.
-            if (this.TryGetFileMapEntry(fn, out fileRec, mutexName))
+            if (this.TryGetFileMapEntry(fn, channelID, fileMapMgr, out fileRec, mutexName))
             {
-                fileRec = (from p in this.Files.Values
-                           where p.FileName.ToLower() == fn.ToLower()
-                                 && string.Equals(p.TopicID ?? string.Empty, channelID ?? string.Empty, StringComparison.Ordinal)
-                                 && fileMapMgr.IsLatestRevision(p) == true
-                                 && fileMapMgr.IsFileDeleted(p) == false
-                           select p
-                ).FirstOrDefault();
-                if (fileRec != null && fileMapMgr.IsLatestRevision(fileRec) == true)
+                if (fileMapMgr.IsLatestRevision(fileRec) == true)
                 {
                     if (fileMapMgr.IsFileDeleted(fileRec) == false)
                     {
@@ -403,8 +396,9 @@ namespace PAClientShared
         /// <summary>
         /// The caller must already hold mutexName. The no-wait mutex here only checks ownership and
         /// logs a developer mistake when it is missing. Errors are logged and turn into false.
+        /// Only the latest, undeleted entry of that name in the channel matches.
         /// </summary>
-        public bool TryGetFileMapEntry(string fileName, out FileRecord fmap, string mutexName)
+        public bool TryGetFileMapEntry(string fileName, string channelID, FileMapManager fileMapMgr, out FileRecord fmap, string mutexName)
         {
             bool found = false;
             fmap = null;
@@ -422,6 +416,9 @@ namespace PAClientShared
                     // case-insensitive comparer.
                     var qry = (from p in this.Files.Values
                                where p.FileName.ToLower() == fileName.ToLower()
+                                     && string.Equals(p.TopicID ?? string.Empty, channelID ?? string.Empty, StringComparison.Ordinal)
+                                     && fileMapMgr.IsLatestRevision(p) == true
+                                     && fileMapMgr.IsFileDeleted(p) == false
                                select p
                     ).FirstOrDefault();
 
