@@ -84,26 +84,15 @@ namespace PAClientShared
                     result.PermissionSetID = "B73BAFDB-6D4D-4949-B643-F8164B6B37B6";
                     result.PermissionSetName = "Viewer";
                     result.PermissionSetDescription = "Allows viewing of content.";
-                    // This is the same sixteen-permission list as Contributor.
+                    // Only viewing: documents (with print and save as), document comments and
+                    // messages.
                     result.PermissionsSetList.AddRange(new SecPermission[]
                                                        {
                                                            SecPermission.SecPerm_ViewDocument,
-                                                           SecPermission.SecPerm_EditDocument,
-                                                           SecPermission.SecPerm_DeleteDocuments,
                                                            SecPermission.SecPerm_DocumentSaveAs,
                                                            SecPermission.SecPerm_PrintDocument,
                                                            SecPermission.SecPerm_ViewDocumentComments,
-                                                           SecPermission.SecPerm_CreateDocumentComments,
-                                                           SecPermission.SecPerm_MessagingCreate,
-                                                           SecPermission.SecPerm_MessagingView,
-                                                           SecPermission.SecPerm_ManageCircleMembers,
-                                                           SecPermission.SecPerm_AddDevice,
-                                                           SecPermission.SecPerm_Create_Public_Topic,
-                                                           SecPermission.SecPerm_Create_Private_Topic,
-                                                           SecPermission.SecPerm_DeleteTopics,
-                                                            SecPermission.SecPerm_Manage_Permissions,
-                                                            SecPermission.SecPerm_ManageSettings
-                                                            
+                                                           SecPermission.SecPerm_MessagingView
                                                        });
                     break;
                 default:
