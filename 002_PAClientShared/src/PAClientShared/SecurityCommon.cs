@@ -168,10 +168,9 @@ namespace PAClientShared
                                 EH.StdLog("Programmer error, should always have a contextID", log, 70000, null, true, null,
                                     ReflectionHelper.PrintNameVal(() => channelId),
                                     ReflectionHelper.PrintNameVal(() => contextType));
-                                // An empty context ID is retried as the channel's own context with
-                                // an empty ID, which finds nothing and so resolves to the root.
+                                // An empty context ID resolves to the root.
                                 if (recurseIfNotFound)
-                                    result = GetACLForContextOrMaybeAncestor(hostId, channelId, PaObjectType.ContextChannel, String.Empty);
+                                    result = GetACLForContextOrMaybeAncestor(hostId, String.Empty, PaObjectType.ContextCircle, hostId);
                             }
                             else
                             {
