@@ -183,8 +183,9 @@ namespace PAClientShared
                                          DeviceInRejoinMode = true
                                     };
                                     // Settings writes are done under the shared settings mutex,
-                                    // and Add and Save happen together.
-                                    using (PaMutex pa = new PaMutex(ClientSettings.MOD_SETTINGS_MUTEX, PaConstants.Threading.MUTEX_SHORT_WAIT))
+                                    // and Add and Save happen together. A wait that times out
+                                    // throws, so the job stays queued for the next pass.
+                                    using (PaMutex pa = new PaMutex(ClientSettings.MOD_SETTINGS_MUTEX, PaConstants.Threading.MUTEX_SHORT_WAIT, lockAndThrow: true))
                                     {
                                         FendaDorConfig.Settings.ClientCircleInfo_z4.Add(clientCircleConfig);
                                         FendaDorConfig.Settings.Save();
@@ -213,11 +214,14 @@ namespace PAClientShared
                                 }
 
                                 // remove job from list
-                                FendaDorConfig.Settings.InviteRequestJobs.RemoveAll( qry=> qry.InviteID == job.InviteID);
-                                // The job is removed and saved locally before the server invite is
-                                // deleted. If DeleteInvite throws, the catch reports FAILED even
-                                // though the circle was already joined and the job is gone.
-                                FendaDorConfig.Settings.Save();
+                                using (new PaMutex(ClientSettings.MOD_SETTINGS_MUTEX, PaConstants.Threading.MUTEX_SHORT_WAIT, lockAndThrow: true))
+                                {
+                                    FendaDorConfig.Settings.InviteRequestJobs.RemoveAll( qry=> qry.InviteID == job.InviteID);
+                                    // The job is removed and saved locally before the server invite is
+                                    // deleted. If DeleteInvite throws, the catch reports FAILED even
+                                    // though the circle was already joined and the job is gone.
+                                    FendaDorConfig.Settings.Save();
+                                }
 
                                 // Delete the invite from server
                                 ClientShared.Instance.m_webService.DeleteInvite(job.InviteID);
