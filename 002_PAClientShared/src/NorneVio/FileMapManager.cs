@@ -2740,9 +2740,9 @@ namespace NorneVio
                 return;
             }
             FileMap fileMap = null;
-            // The map is loaded from OwningFileMapFileName, which UpdateGlobalFmapSingleFile sets
-            // to a bare file name.
-            if (BaseDataFile.LoadFromDisk(fileRec.OwningFileMapFileName, ref fileMap))
+            // OwningFileMapFileName is a bare file name (UpdateGlobalFmapSingleFile sets it), so
+            // the map is loaded from that name in the circle's folder.
+            if (BaseDataFile.LoadFromDisk(PaConverters.GetLocalSysFilePathStatic(fileRec.OwningFileMapFileName, Host), ref fileMap))
             {
                 fileMap.DeleteEntry(fileRec);
                 SaveToDiskUpdateGlobal(fileMap, MutexForFileMapMgr);
