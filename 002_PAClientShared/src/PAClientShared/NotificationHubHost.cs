@@ -36,7 +36,7 @@ namespace PAClientShared
 
         /// <summary>
         /// The constructor's default stays in place until UpdateCachedMPF runs. After that it holds
-        /// whatever TryGetValue produced for the global context key.
+        /// the profile's setting for the global context key, or the default when that key is missing.
         /// </summary>
         NotificationSettingsForContext m_NotifSettingGlobal = NotificationSettingsForContext.GetDefault();
         Dictionary<string, NotificationSettingsForContext> notifSettingWithContext = new Dictionary<string, NotificationSettingsForContext>();
@@ -304,9 +304,10 @@ namespace PAClientShared
                 MyMPFCached = (MasterProfileSettings) Host.PeerCache.GetMasterProfileCurrentUser().DeepClone();
                 if (MyMPFCached.NotificationSettings != null)
                 {
-                    // On a miss, TryGetValue sets the global setting to null and does not keep the
-                    // previous value.
-                    MyMPFCached.NotificationSettings.TryGetValue("B7B0B3FE-2854-4D7A-B3DF-DE66EBA74BEC", out m_NotifSettingGlobal);
+                    // On a miss, TryGetValue sets the global setting to null, so the default
+                    // takes its place.
+                    if (!MyMPFCached.NotificationSettings.TryGetValue("B7B0B3FE-2854-4D7A-B3DF-DE66EBA74BEC", out m_NotifSettingGlobal))
+                        m_NotifSettingGlobal = NotificationSettingsForContext.GetDefault();
                 }
             }
         }
