@@ -379,11 +379,11 @@ namespace PAClientShared
                 }
                 else if (mst == MessageSubTypes.MARKUP_REPLY)
                 {
-                    result = PaObjectType.IMAGECOMMENT;
+                    result = PaObjectType.COMMENT_POST;
                 }
                 else if (mst == MessageSubTypes.MARKUP_IMAGECOMMENT)
                 {
-                    result = PaObjectType.COMMENT_POST;
+                    result = PaObjectType.IMAGECOMMENT;
                 }
                 else
                 {
