@@ -173,17 +173,16 @@ namespace MessagesPCL
 
         public int GetHashCode(SavedMessage obj)
         {
-            // Without a MsgID the hash falls back to the time value. Equals still compares only
-            // MsgID, so two ID-less messages count as equal while their hashes may differ.
+            // Equals compares only MsgID, so all ID-less messages share one hash.
             if (String.IsNullOrEmpty(obj.MsgID))
             {
-                return obj._date.ToString().GetHashCode();
+                return 0;
             }
             else
             {
-                // Hashes the MsgID as stored, so differing case yields different hashes even
-                // though Equals ignores case.
-                return obj.MsgID.GetHashCode();
+                // Hashes the MsgID the way Equals compares it, so differing case yields the same
+                // hash.
+                return StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj.MsgID);
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using MessagesPCL;
 using Newtonsoft.Json;
 using Xunit;
@@ -19,6 +20,13 @@ namespace PAClient.Tests
             var msg = JsonConvert.DeserializeObject<MessageWithUserID>("{\"MessageText\":\"hi\"}");
             Assert.Equal((int)MessageSubTypes.Original, msg.MsgSubType);
             Assert.Equal((int)MessageSubTypes.Original, msg.ToSavedMessage().MessageSubType);
+        }
+
+        [Fact]
+        public void CopiesOfAMessageCollapseWhateverTheCaseOfTheirId()
+        {
+            var copies = new[] { new SavedMessage { MsgID = "ab12-cd" }, new SavedMessage { MsgID = "AB12-CD" } };
+            Assert.Single(copies.Distinct(new SavedMessageComparer()));
         }
     }
 }
