@@ -81,8 +81,8 @@ namespace PAClientShared
         }
 
         /// <summary>
-        /// HashCrcFile returns 0 when it cannot read a file, so two files that both fail to open
-        /// compare as matching.
+        /// HashCrcFile returns -1 when it cannot read a file, and a file that cannot be read
+        /// matches nothing.
         /// </summary>
         public static bool FileCrcsMatch(string file1, string file2)
         {
@@ -92,7 +92,7 @@ namespace PAClientShared
             {
                 long crc32B  = HashCrcFile(file1);
                 long crc32A1 = HashCrcFile(file2);
-                ret          = (crc32B == crc32A1);
+                ret          = (crc32B == crc32A1 && crc32B != -1L);
             }
             catch (Exception ex)
             {
@@ -103,12 +103,12 @@ namespace PAClientShared
         }
 
         /// <summary>
-        /// Returns 0 on any failure. An empty file also gives 0, because the all-ones start value
+        /// Returns -1 on any failure. An empty file gives 0, because the all-ones start value
         /// XOR the all-ones final value is 0.
         /// </summary>
         public static long HashCrcFile(string fileToCheck)
         {
-            long    CrcValue = 0L;
+            long    CrcValue = -1L;
 
             try
             {
