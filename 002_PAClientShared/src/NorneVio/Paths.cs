@@ -51,9 +51,8 @@ namespace NorneVio
             string[] filesFound = null;
             try
             {
-                // Directory.GetFiles returns full paths, so the anchored pattern is matched
-                // against the whole path. "a*.txt" does not match "/x/a1.txt", while "*a*.txt"
-                // does.
+                // Directory.GetFiles returns full paths; the anchored pattern is matched against
+                // the file name alone, so "a*.txt" matches "/x/a1.txt".
                 filesFound = Directory.GetFiles(path);
             }
             catch (Exception ex)
@@ -67,7 +66,7 @@ namespace NorneVio
                 Regex regex = new Regex(WildcardToRegex(wildcard), RegexOptions.IgnoreCase);
                 foreach (var f in filesFound)
                 {
-                    if (regex.IsMatch(f))
+                    if (regex.IsMatch(Path.GetFileName(f)))
                         lst.Add(f);
                 }
             }
