@@ -38,6 +38,13 @@ namespace PAClient.Tests
                 File.WriteAllText(settings, File.ReadAllText(settings).Substring(0, 100));
                 dev.Start();
                 Assert.Equal(id, Regex.Match(dev.Do("status"), "DeviceProfileID\":\"([^\"]+)").Value);
+
+                // a device that keeps a log file moves the last run's log aside at start
+                dev.Quit();
+                File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"PaConfiguredLogLevel\": 100000", "\"PaConfiguredLogLevel\": 40000"));
+                dev.Start();
+                dev.Restart();
+                Assert.True(File.Exists(Path.Combine(dev.DataFolder, "log.old")));
             }
         }
     }

@@ -245,9 +245,10 @@ namespace PAClientShared
         {
             try
             {
-                if (File.Exists(oldLog))
+                if (File.Exists(logFile))
                 {
-                    System.IO.File.Delete(oldLog);
+                    if (File.Exists(oldLog))
+                        System.IO.File.Delete(oldLog);
                     System.IO.File.Move(logFile, oldLog);
                 }
             }
@@ -326,9 +327,9 @@ namespace PAClientShared
         }
 
         /// <summary>
-        /// Copies the activity queue and prepends entries one by one, so later entries end up above
-        /// earlier ones. It stops once the text reaches logSize, so the result can exceed logSize
-        /// by one entry.
+        /// Copies the activity queue and walks back from the newest entry, so later entries end up
+        /// above earlier ones. It stops once the text reaches logSize, so the result can exceed
+        /// logSize by one entry.
         /// </summary>
         public string GetMoreRecentEntries(int logSize)
         {
@@ -343,10 +344,10 @@ namespace PAClientShared
                    entries = recentLog.ToArray();
                 }
 
-                int index = 0;
-                while (output.Length < logSize && index < entries.Length - 1)
+                int index = entries.Length - 1;
+                while (output.Length < logSize && index >= 0)
                 {
-                    output = entries[index++] + Environment.NewLine + output;
+                    output = output + entries[index--] + Environment.NewLine;
                 }
             }
             catch (Exception ex)
